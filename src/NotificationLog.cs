@@ -1,0 +1,340 @@
+//** Imports *************************************************
+
+using System;
+using System.EnterpriseServices;
+using System.EnterpriseServices.CompensatingResourceManager;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Data;
+using System.Data.SqlClient;
+using Microsoft.ApplicationBlocks.Data;
+using System.Globalization;
+using Microsoft.Win32;
+
+namespace WelmeRen
+{
+	[
+	ClassInterface(ClassInterfaceType.None), 
+	ObjectPooling(MinPoolSize=5, MaxPoolSize=10),
+	EventTrackingEnabled(true),
+	Guid("BE47E448-7A06-3CAC-AC5C-7FE5F0B8C50D"),
+	JustInTimeActivation(true),
+	ConstructionEnabled(Default="Server=(local)\\Intermec;Database=SystemMonitor;Integrated Security=SSPI;Connect Timeout=60"), 
+	SecurityRole( "Administrator"), SecurityRole( "Manager"), SecurityRole( "User" )
+	]
+	public class NotificationLog : ServicedComponent, INotificationLog, INotificationLog2
+	{
+		private const string m_sRegistryKey = @"Software\Intermec\SmartSystem\Server";
+		private const string m_sRegistryValue = "RootPath";
+
+		public NotificationLog()
+		{	}
+
+		private string m_sConnectString;
+		private bool m_bConstructed;
+
+		protected override void Construct(string s)
+		{
+			m_sConnectString = s;
+			m_bConstructed  = true;
+		}
+
+		public int Count
+		{
+			[AutoComplete]
+			get
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Class not constructed");
+				int nCount;
+				using( SqlConnection conn = new SqlConnection( m_sConnectString ) )
+				{
+					// Counts every row, with no filter; the result is used by Archive to skip
+					// empty logs.
+					string query = "SELECT Count(*) FROM EmailNotificationLog " ;
+					nCount = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text, query);
+				}
+				return nCount;
+			}
+
+		}
+		public string NotificationEntries
+		{
+			[AutoComplete]
+			get
+			{
+				StringWriter sw = new StringWriter(CultureInfo.InvariantCulture);
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Class not constructed");
+				// Newest entries first; the caller receives XML with an inline schema so it can
+				// rebuild the table.
+				DataSet ds = SqlHelper.ExecuteDataset(m_sConnectString, CommandType.Text,"SELECT * FROM EmailNotificationLog  ORDER BY DateTime DESC ");
+				ds.DataSetName = "DataSetEmailLog";
+				ds.Tables[0].TableName = "TableEmailLog";
+				ds.WriteXml(sw, XmlWriteMode.WriteSchema);
+				ds.Dispose();
+				string nRet = sw.ToString();
+				sw.Close();
+				ContextUtil.SetComplete();
+				return nRet;
+			}
+		}
+
+
+		/// <summary>
+		/// Writes every log row to a timestamped XML file, then deletes the rows and records the
+		/// archive time. The file is written before the delete, so a failed write leaves the log
+		/// intact; a failure after the write can leave both the file and the rows.
+		/// </summary>
+		private void Archive(SqlConnection conn)
+		{
+			try
+			{
+				// Count opens its own connection. With an empty log, no file is written and
+				// NotificationLastArchive is left unchanged.
+				if(Count == 0)
+				{
+					conn.Close();
+					return;
+				}
+				DateTime dtNow = DateTime.Now;
+				string path = "NotificationLog";
+				// Parts are joined without padding or separators, so 1/12 10:05:03 and 11/2
+				// 10:05:03 both give "112..." and can name the same file, which the StreamWriter
+				// then overwrites.
+				path += "_" + dtNow.Month + dtNow.Day + dtNow.Year + dtNow.Hour + dtNow.Minute + dtNow.Second;
+				path += ".xml";
+				
+				RegistryKey registryKey = Registry.LocalMachine;
+				RegistryKey regKey = registryKey.OpenSubKey(m_sRegistryKey);
+				// Throws NullReferenceException if the registry key is absent; a missing RootPath
+				// value yields a path starting with "\logs\".
+				path = regKey.GetValue(m_sRegistryValue) + "\\logs\\" + path;
+
+				DataSet ds = SqlHelper.ExecuteDataset(conn,CommandType.Text,"SELECT * FROM EmailNotificationLog");
+				ds.DataSetName = "NotificationLog";
+				ds.Tables[0].TableName = "Log";
+				
+				if (!Directory.Exists(regKey.GetValue(m_sRegistryValue)+"\\logs"))
+					Directory.CreateDirectory(regKey.GetValue(m_sRegistryValue)+"\\logs\\");
+
+				StreamWriter sw = new StreamWriter(path);
+				ds.WriteXml(sw, XmlWriteMode.WriteSchema);
+				sw.Close();
+
+				// Rows are cleared only in the DataSet; the table itself is emptied by the DELETE
+				// below.
+				ds.Clear();
+				ds = null;
+
+				SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "Delete from EmailNotificationLog");
+
+				SqlParameter[] parms = new SqlParameter[1];
+				// The same dtNow names the file, is stored as NotificationLastArchive and is sent
+				// to listeners, so all three match.
+				parms[0] = new SqlParameter("@dt", dtNow);
+                SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "UPDATE GlobalSettings SET NotificationLastArchive = @dt", parms);
+
+				using(Notify notify = new Notify())
+				{
+					// NotificationEntries is read after the delete, so listeners receive an XML
+					// document with the schema and no rows.
+					notify.OnNotificationLogEntriesChange(NotificationEntries);
+					notify.OnNotificationLastUpdateTimeChange(dtNow);
+				}
+			}
+			catch (SqlException)
+			{
+				throw;
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+			finally
+			{
+				// Runs on every path, including the early return; the caller's using block
+				// disposes the connection again afterwards.
+				conn.Close();
+			}
+		}
+
+
+		[AutoComplete]
+		public void Archive()
+		{
+			if(!m_bConstructed)
+				throw new InvalidOperationException("Object not constructed");
+			// The connection is handed over unopened; SqlHelper opens it for each call and Archive
+			// closes it.
+			using( SqlConnection conn = new SqlConnection( m_sConnectString ) )
+				Archive(conn);
+		}
+
+		[CLSCompliant(false)]
+		public NotificationArchiveMode ArchiveMode
+		{
+			[AutoComplete]
+			get
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+
+				int nRet;
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					// The cast throws if GlobalSettings has no row or the column is NULL; with
+					// several rows the first one returned is used.
+					nRet = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+						"SELECT NotificationArchiveMode FROM GlobalSettings");
+				}
+				// No range check: an integer with no matching NotificationArchiveMode member is
+				// returned as-is.
+				return (NotificationArchiveMode)nRet;
+			}
+			[AutoComplete]
+			set
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					SqlParameter[] parms = new SqlParameter[1];
+					// Converting value to int since the enum type cannot be used as a parameter value
+					parms[0] = new SqlParameter ("@mode", (int)(value));
+                    // No WHERE clause: every GlobalSettings row is updated, as in the other
+                    // setters here.
+                    SqlHelper.ExecuteNonQuery(conn, CommandType.Text,"UPDATE GlobalSettings SET NotificationArchiveMode = @mode",parms);
+				}
+
+			}
+		}
+
+
+		//NotificationArchiveTime
+		public DateTime ArchiveTime
+		{
+			[AutoComplete]
+			get
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+
+				DateTime nRet;
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					// Throws InvalidCastException when the column is NULL, unlike LastArchiveDate,
+					// which substitutes a default.
+					nRet = (DateTime)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+						"SELECT NotificationArchiveTime FROM GlobalSettings");
+				}
+				return nRet;
+			}
+			[AutoComplete]
+			set
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					SqlParameter[] parms = new SqlParameter[1];
+
+					parms[0] = new SqlParameter("@t", value);
+                    SqlHelper.ExecuteNonQuery(conn, CommandType.Text,
+						"UPDATE GlobalSettings SET NotificationArchiveTime = @t", parms);
+				}
+
+			}
+		}
+
+
+		//NotificationArchiveDay
+		public int ArchiveDay
+		{
+			[AutoComplete]
+			get
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+				int nRet;
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					nRet = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+						"SELECT NotificationArchiveDay FROM GlobalSettings");
+				}
+				return nRet;
+			}
+			[AutoComplete]
+			set
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					SqlParameter[] parms = new SqlParameter[1];
+					parms[0] = new SqlParameter("@archiveday", value);
+                    SqlHelper.ExecuteNonQuery(conn, CommandType.Text,
+						"UPDATE GlobalSettings SET NotificationArchiveDay = @archiveday", parms);
+				}
+			}
+		}
+
+		//NotificationLastArchive
+		public DateTime LastArchiveDate
+		{
+			[AutoComplete]
+			get
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+				DateTime dtRet;
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					object dt = SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT NotificationLastArchive FROM GlobalSettings");
+
+					// A missing row returns null and a NULL column returns DBNull; both give
+					// 1900-01-01 12:00 so callers always get a date.
+					if(dt != System.DBNull.Value && dt != null)
+					{
+						dtRet = (DateTime)dt;
+					}
+					else
+						dtRet = new DateTime(1900, 1, 1, 12, 0, 0);
+				}
+				return dtRet;
+			}
+		}
+
+		//NotificationArchiveSize
+		public int ArchiveSize
+		{
+			[AutoComplete]
+			get
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+
+				int nRet;
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					nRet = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT NotificationArchiveSize FROM GlobalSettings");
+				}
+				return nRet;
+			}
+			[AutoComplete]
+			set
+			{
+				if(!m_bConstructed)
+					throw new InvalidOperationException("Object not constructed");
+				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
+				{
+					SqlParameter[] parms = new SqlParameter[1];
+					parms[0] = new SqlParameter("@size", value);
+                    SqlHelper.ExecuteNonQuery(conn, CommandType.Text,
+						"UPDATE GlobalSettings SET NotificationArchiveSize = @size", parms);
+				}
+
+			}
+		}
+	}
+}
