@@ -1,6 +1,5 @@
 using System;
 using System.EnterpriseServices;
-using IntermecNetworkInfoInterfaces;
 using Microsoft.Win32;
 using System.Data;
 using System.Data.SqlClient;

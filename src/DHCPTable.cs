@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.EnterpriseServices;
-using Intermec.SystemMonitor;
-using IntermecNetworkInfoInterfaces;
-using LMApi_CS;
 using Microsoft.ApplicationBlocks.Data;
 using System.Data.SqlClient;
 

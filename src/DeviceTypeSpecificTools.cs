@@ -1,7 +1,6 @@
 namespace WelmeRen
 {
 	using System;
-	using IntermecNetworkInfoInterfaces;
 	using System.EnterpriseServices;
 	using System.IO;
 	using System.Xml;

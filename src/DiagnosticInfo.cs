@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Data.SqlClient;
 using System.Data;
-using IntermecNetworkInfoInterfaces;
 using System.Xml;
 using System.IO;
 
@@ -141,7 +140,7 @@ namespace WelmeRen
 		[AutoComplete()]
 		public void AddDiagnostic(int deviceType, string reason, string diagnosticPath)
 		{
-			Intermec.SystemMonitor.Notify.writeEntryToLog("AddDiagnostic should not be used.  Use AddDiagnosticByTFM instead.", EventLogEntryType.Information);
+			Notify.writeEntryToLog("AddDiagnostic should not be used.  Use AddDiagnosticByTFM instead.", EventLogEntryType.Information);
 			throw new ApplicationException("AddDiagnostic should not be used.  Use AddDiagnosticByTFM instead.");
 		}
 
@@ -170,7 +169,7 @@ namespace WelmeRen
 			}
 			catch(Exception e)
 			{
-				Intermec.SystemMonitor.Notify.writeEntryToLog(e.GetType() + " while adding a diagnostic entry.\n" + e.ToString(), EventLogEntryType.Error);
+				Notify.writeEntryToLog(e.GetType() + " while adding a diagnostic entry.\n" + e.ToString(), EventLogEntryType.Error);
 				return;
 			}
 		}
@@ -294,20 +293,20 @@ namespace WelmeRen
 								}
 								else
 								{
-									Intermec.SystemMonitor.Notify.writeEntryToLog("XML file does not meet the specifications for a diagnostics XML file: " + dir + "\\ss_diag.xml", EventLogEntryType.Warning);
+									Notify.writeEntryToLog("XML file does not meet the specifications for a diagnostics XML file: " + dir + "\\ss_diag.xml", EventLogEntryType.Warning);
 								}
 							}
 						}
 						catch(Exception e)
 						{
-							Intermec.SystemMonitor.Notify.writeEntryToLog("Exception looking for diagnostic definitions in " + dir + ": " + e.ToString() + "\n" + e.Message, EventLogEntryType.Error);
+							Notify.writeEntryToLog("Exception looking for diagnostic definitions in " + dir + ": " + e.ToString() + "\n" + e.Message, EventLogEntryType.Error);
 						}
 					}
 				}
 			}
 			catch(Exception e)
 			{
-				Intermec.SystemMonitor.Notify.writeEntryToLog("Exception in UpdateKnownDiagnostics: " + e.ToString() + "\n" + e.Message, EventLogEntryType.Error);
+				Notify.writeEntryToLog("Exception in UpdateKnownDiagnostics: " + e.ToString() + "\n" + e.Message, EventLogEntryType.Error);
 			}
 		}
 

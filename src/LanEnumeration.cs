@@ -1,4 +1,3 @@
-using Intermec.SystemMonitor;
 using System;
 using System.Collections;
 using System.Data;
@@ -6,7 +5,6 @@ using System.Data.SqlClient;
 using System.EnterpriseServices;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using IntermecNetworkInfoInterfaces;
 using Microsoft.Win32;
 using Microsoft.ApplicationBlocks.Data;
 

@@ -2,7 +2,6 @@
 
 using System;
 using System.EnterpriseServices;
-using System.EnterpriseServices.CompensatingResourceManager;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Data;

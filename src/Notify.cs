@@ -57,7 +57,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
       
 		}
@@ -97,7 +97,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -116,7 +116,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -135,7 +135,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 		
@@ -154,7 +154,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -173,7 +173,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -192,7 +192,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -211,7 +211,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -230,7 +230,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -249,7 +249,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -268,7 +268,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -287,7 +287,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -307,7 +307,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -326,7 +326,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -344,7 +344,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -362,7 +362,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -380,7 +380,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -398,7 +398,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -417,7 +417,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -436,7 +436,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -455,7 +455,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 		
@@ -474,7 +474,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -571,7 +571,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -593,7 +593,7 @@ namespace WelmeRen
 				// throws, cEvents is still null.
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -616,7 +616,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -639,7 +639,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -660,7 +660,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -681,7 +681,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -702,7 +702,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -723,7 +723,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -744,7 +744,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -765,7 +765,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -785,7 +785,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -806,7 +806,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -827,7 +827,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -850,7 +850,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}

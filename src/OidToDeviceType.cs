@@ -18,7 +18,6 @@ using System.Xml.Xsl;
 using System.Xml.XPath;
 using SmartSystemXmlTool;
 using Microsoft.Win32;
-using IntermecNetworkInfoInterfaces;
 
 namespace WelmeRen
 {

@@ -1,6 +1,5 @@
 using System;
 using System.EnterpriseServices;
-using IntermecNetworkInfoInterfaces;
 using System.Data;
 using System.Data.SqlClient;
 using System.Runtime.InteropServices;

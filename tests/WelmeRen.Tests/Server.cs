@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Security.Principal;
+using System.Threading;
+using Mono.Data.Sqlite;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WelmeRen.Tests
+{
+	/// <summary>
+	/// What one test runs against: a new SystemMonitor database made from db/SystemMonitor.sql,
+	/// a caller in the Administrator role (Role changes it), and the console events the
+	/// components raise, which the event class stand-in writes to standard error.
+	/// </summary>
+	public class Server : IDisposable
+	{
+		private readonly TextWriter m_OldError = Console.Error;
+		private readonly StringWriter m_Events = new StringWriter();
+
+		public Server()
+		{
+			Folder = Path.Combine(Path.GetTempPath(), "welmeren-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Folder);
+			string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SystemMonitor.sql"));
+			using (SqliteConnection connection = new SqliteConnection("Data Source=" + Path.Combine(Folder, "SystemMonitor.db")))
+			{
+				connection.Open();
+				using (SqliteCommand command = new SqliteCommand(schema, connection))
+				{
+					command.ExecuteNonQuery();
+				}
+			}
+			Environment.SetEnvironmentVariable("SQLSERVER_DATABASES", Folder);
+			Role("Administrator");
+			Console.SetError(m_Events);
+		}
+
+		public string Folder { get; private set; }
+
+		public string Events
+		{
+			get { return m_Events.ToString(); }
+		}
+
+		public void Role(string role)
+		{
+			Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("console"), new string[] { role });
+		}
+
+		/// <summary>
+		/// Runs one statement of the test's own against the database.
+		/// </summary>
+		public object Sql(string statement)
+		{
+			using (SqliteConnection connection = new SqliteConnection("Data Source=" + Path.Combine(Folder, "SystemMonitor.db")))
+			{
+				connection.Open();
+				using (SqliteCommand command = new SqliteCommand(statement, connection))
+				{
+					return command.ExecuteScalar();
+				}
+			}
+		}
+
+		public void Dispose()
+		{
+			Console.SetError(m_OldError);
+			Directory.Delete(Folder, true);
+		}
+	}
+}
