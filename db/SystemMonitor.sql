@@ -28,7 +28,7 @@ CREATE TABLE GlobalSettings (
 
 -- The root folder is LanID 1; its parent -1 ends every walk up the tree.
 CREATE TABLE Lans (
-	LanID                 INTEGER PRIMARY KEY,
+	LanID                 INTEGER PRIMARY KEY AUTOINCREMENT,
 	Name                  nvarchar(255) COLLATE NOCASE NOT NULL,
 	DefaultReadCommunity  nvarchar(255) COLLATE NOCASE NULL,
 	DefaultWriteCommunity nvarchar(255) COLLATE NOCASE NULL,

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Principal;
 using System.Threading;
+using Microsoft.Win32;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -11,7 +12,8 @@ namespace WelmeRen.Tests
 {
 	/// <summary>
 	/// What one test runs against: a new SystemMonitor database made from db/SystemMonitor.sql,
-	/// a caller in the Administrator role (Role changes it), and the console events the
+	/// the server and software store root folder in the registry (the same new folder), a
+	/// caller in the Administrator role (Role changes it), and the console events the
 	/// components raise, which the event class stand-in writes to standard error.
 	/// </summary>
 	public class Server : IDisposable
@@ -33,6 +35,14 @@ namespace WelmeRen.Tests
 				}
 			}
 			Environment.SetEnvironmentVariable("SQLSERVER_DATABASES", Folder);
+			using (RegistryKey server = Registry.LocalMachine.CreateSubKey(@"Software\Intermec\SmartSystem\Server"))
+			{
+				server.SetValue("RootPath", Folder);
+			}
+			using (RegistryKey store = Registry.LocalMachine.CreateSubKey(@"Software\Intermec\SmartSystem\Server\Software Store"))
+			{
+				store.SetValue("RootPath", Folder + "\\");
+			}
 			Role("Administrator");
 			Console.SetError(m_Events);
 		}
