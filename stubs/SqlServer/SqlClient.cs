@@ -20,6 +20,12 @@ namespace System.Data.SqlClient
 		private string m_sConnectString;
 		private SqliteConnection m_Connection;
 
+		static SqlConnection()
+		{
+			SqliteFunction.RegisterFunction(typeof(LenFunction));
+			SqliteFunction.RegisterFunction(typeof(LeftFunction));
+		}
+
 		public SqlConnection(string connectionString)
 		{
 			m_sConnectString = connectionString;
@@ -37,14 +43,8 @@ namespace System.Data.SqlClient
 			string file = Path.Combine(String.IsNullOrEmpty(folder) ? Environment.CurrentDirectory : folder, database.Groups[1].Value.Trim() + ".db");
 			try
 			{
-				SqliteFunction.RegisterFunction(typeof(LenFunction));
-				SqliteFunction.RegisterFunction(typeof(LeftFunction));
-				m_Connection = new SqliteConnection("Data Source=" + file + ";FailIfMissing=True");
+				m_Connection = new SqliteConnection("Data Source=" + file + ";FailIfMissing=True;Default Timeout=30;Synchronous=Normal");
 				m_Connection.Open();
-				using (SqliteCommand pragma = new SqliteCommand("PRAGMA busy_timeout = 30000", m_Connection))
-				{
-					pragma.ExecuteNonQuery();
-				}
 			}
 			catch (Exception e)
 			{

@@ -74,6 +74,29 @@ namespace WelmeRen.Tests
 			}
 		}
 
+		/// <summary>
+		/// Writes a file of the test's own under the root folder (path with backslashes).
+		/// </summary>
+		public void WriteFile(string path, string content)
+		{
+			string file = Path.Combine(Folder, path.Replace('\\', '/'));
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			File.WriteAllText(file, content);
+		}
+
+		/// <summary>
+		/// A component reports itself as the device agents do.
+		/// </summary>
+		public void Register(string clientName, string coreName, string type, string family, string model, int state, string assetMessage, string siteName)
+		{
+			using (NetworkDevice device = new NetworkDevice())
+			{
+				device.CommitDeviceStatusByConcatenatedQueueName2(clientName + coreName, type, family, model, new byte[] { 0x55, 0x49, 0x44 },
+					null, state, "Ready", new DateTime(2026, 12, 1, 10, 0, 0), assetMessage, clientName.Length, clientName.ToLower(), "1.0",
+					siteName, "10.0.0.7", null, "2.0", "1.0", clientName, coreName, null);
+			}
+		}
+
 		public void Dispose()
 		{
 			Console.SetError(m_OldError);
