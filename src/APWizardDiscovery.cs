@@ -205,6 +205,10 @@ namespace WelmeRen
 			
 			using(GlobalConfiguration gc = new GlobalConfiguration())
 			{
+				// An empty setting means there is no program to run.
+				strPostDiscoverProgram = gc.PostDiscoverProgram;
+				if (strPostDiscoverProgram == String.Empty)
+					strPostDiscoverProgram = null;
 			}
 
 			try
@@ -342,8 +346,28 @@ namespace WelmeRen
 		{ 
 		}
 
+		/// <summary>
+		/// Stores the device's hardware version, firmware version and OS name and version read
+		/// from its managed-device MIB. A device that does not answer keeps the values it had.
+		/// </summary>
 		private void GetMIBData(string strIP, ref NetworkDevice theDev)
 		{
+			ItcManagedMibData mibData;
+			try
+			{
+				using (ManagedDeviceMIBData reader = new ManagedDeviceMIBData())
+				{
+					mibData = reader.GetManagedDeviceInfo(strIP, theDev.GetSnmpCommunity(strIP));
+				}
+			}
+			catch (SnmpException)
+			{
+				return;
+			}
+			theDev.SetHardwareVersion(strIP, mibData.HardwareVersion);
+			theDev.SetFirmwareVersion(strIP, mibData.FirmwareVersion);
+			theDev.SetOSName(strIP, mibData.OSName);
+			theDev.SetOSVersion(strIP, mibData.OSVersion);
 		}
 
 		[AutoComplete]

@@ -3,6 +3,8 @@ using System.Runtime.InteropServices;
 using System.EnterpriseServices;
 using Microsoft.ApplicationBlocks.Data;
 using System.Data.SqlClient;
+using System.Collections.Generic;
+using Com.Intermec.SmartSystem;
 
 namespace WelmeRen
 {
@@ -26,9 +28,29 @@ namespace WelmeRen
 
 		private int m_AvailableCount;
 
+		/// <summary>
+		/// Walks the DHCP server's lease table: each lease's address, and its client id as the
+		/// MAC address. The leases and their count are kept for GetAddressAndCount and
+		/// AvailableIPAddressCount. A server that does not answer throws SnmpException.
+		/// </summary>
 		public DhcpEntries[] GetIPAddressIssued(String ipAddress, String community)
 		{
-			return null;
+			SnmpClient snmp = new SnmpClient(ipAddress, community);
+			List<DhcpEntries> leases = new List<DhcpEntries>();
+			string column = START_OBJID + "." + COL_IPADDR;
+			string oid = column;
+			object address = snmp.GetNext(ref oid);
+			while (oid != null && oid.StartsWith(column + "."))
+			{
+				DhcpEntries lease = new DhcpEntries();
+				lease.IPAddress = SnmpClient.AsString(address);
+				lease.MacAddress = snmp.Get(START_OBJID + "." + COL_CLIENTID + oid.Substring(column.Length)) as byte[];
+				leases.Add(lease);
+				address = snmp.GetNext(ref oid);
+			}
+			m_sDHCP = leases.ToArray();
+			m_AvailableCount = m_sDHCP.Length;
+			return m_sDHCP;
 		}
 
 		public int AvailableIPAddressCount

@@ -30,11 +30,19 @@ namespace WelmeRen
 		private const string cSysLOCATION="1.3.6.1.2.1.1.6.0";
 
 		/// <summary>
-		/// Always returns null. Neither argument is read.
+		/// Reads the six system group values of the device, in the order of the constants above.
+		/// A device that does not answer throws SnmpException.
 		/// </summary>
 		public string[] GetSystemGroupInfo(string ipAddress, string community)
 		{
-			return null;
+			SnmpClient snmp = new SnmpClient(ipAddress, community);
+			string[] oids = { cSysDESCR, cSysOBJECTID, cSysUPTIME, cSysCONTACT, cSysNAME, cSysLOCATION };
+			string[] values = new string[oids.Length];
+			for (int i = 0; i < oids.Length; i++)
+			{
+				values[i] = SnmpClient.AsString(snmp.Get(oids[i]));
+			}
+			return values;
 		}
 	}
 }

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.EnterpriseServices;
 using Microsoft.ApplicationBlocks.Data;
 using System.Data.SqlClient;
+using Com.Intermec.SmartSystem;
 
 namespace WelmeRen
 {
@@ -64,9 +65,20 @@ namespace WelmeRen
 		private const string itcMdOsNameOid = "1.3.6.1.4.1.1963.25.2.1.5.0";
 		private const string itcMdOsVerOid = "1.3.6.1.4.1.1963.25.2.1.6.0";
 
+		/// <summary>
+		/// Reads the device's hardware model and version, firmware version, and OS name and
+		/// version. A device that does not answer throws SnmpException.
+		/// </summary>
 		public ItcManagedMibData GetManagedDeviceInfo(string ipAddress, string community)
 		{
-			return new ItcManagedMibData();
+			SnmpClient snmp = new SnmpClient(ipAddress, community);
+			ItcManagedMibData data = new ItcManagedMibData();
+			data.HardwareModel = SnmpClient.AsString(snmp.Get(itcMdHardwareModelOid));
+			data.HardwareVersion = SnmpClient.AsString(snmp.Get(itcMdHardwareVerOid));
+			data.FirmwareVersion = SnmpClient.AsString(snmp.Get(itcMdFirmwareVerOid));
+			data.OSName = SnmpClient.AsString(snmp.Get(itcMdOsNameOid));
+			data.OSVersion = SnmpClient.AsString(snmp.Get(itcMdOsVerOid));
+			return data;
 		}
 
 

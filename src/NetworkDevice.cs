@@ -645,16 +645,51 @@ namespace WelmeRen
         }
 
         /// <summary>
-        /// Kept for interface compatibility; always reports the device as not valid.
+        /// Reads the device's state and reason from its SLM values over SNMP and commits them; a
+        /// device that does not answer is committed as disconnected.
         /// </summary>
         /// <param name="ipAddress">The ip address of the device</param>
         /// <param name="known">A bool that determines whether the ip address is known</param>
-        /// <param name="isValid">A bool that determines whether the device is valid</param>
+        /// <param name="isValid">Set to whether the device's state changed</param>
         public void UpdateDeviceStatus(string ipAddress, bool known, out bool isValid)
         {
-            // Always reports invalid and touches no data. Both UpdateDeviceStatus overloads are
-            // therefore no-ops apart from the out value.
-            isValid = false;
+            int oldState = GetState(ipAddress);
+            int newState;
+            string reason;
+            try
+            {
+                SlmData slm;
+                using (SlmMibData slmMibData = new SlmMibData())
+                {
+                    slm = slmMibData.GetSlmData(ipAddress, GetSnmpCommunity(ipAddress));
+                }
+                newState = slm.slmNewState;
+                reason = slm.slmStateChangeReason;
+            }
+            catch (SnmpException e)
+            {
+                newState = (int)DeviceState.DISCONNECTED;
+                reason = e.Message;
+            }
+            CommitDeviceStatus(ipAddress, newState, reason, DateTime.Now);
+            isValid = GetState(ipAddress) != oldState;
+        }
+
+        /// <summary>
+        /// The SNMP community to read the device with: its own read community, else the default
+        /// GET community.
+        /// </summary>
+        internal string GetSnmpCommunity(string ipAddress)
+        {
+            string community = GetReadCommunityString(ipAddress);
+            if (community == null || community == String.Empty)
+            {
+                using (GlobalConfiguration gc = new GlobalConfiguration())
+                {
+                    community = gc.DefaultGETCommunityString;
+                }
+            }
+            return community;
         }
 
         /// <summary>
@@ -736,7 +771,7 @@ namespace WelmeRen
 
 
         /// <summary>
-        /// Kept for interface compatibility; calls the three-argument overload.
+        /// Updates the device's status as the three-argument overload does.
         /// </summary>
         /// <param name="ipAddress">The ip address of the device</param>
         /// <param name="known">A bool that determines whether the ip address is known</param>

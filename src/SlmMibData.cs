@@ -2,6 +2,7 @@ using System;
 
 using System.EnterpriseServices;
 using System.Runtime.InteropServices;
+using Com.Intermec.SmartSystem;
 
 namespace WelmeRen
 {
@@ -47,10 +48,12 @@ namespace WelmeRen
 		internal const string slmUptimePolicyOid		= "1.3.6.1.4.1.1963.25.1.1.2";
 		internal const string slmStateTableEntryOid		= "1.3.6.1.4.1.1963.25.1.2.1.1";
 		/// <summary>
-		/// Object identifiers under the slm tree; the state change tick is column 1 of the state
-		/// table entry. These constants are not used by GetSlmData.
+		/// Object identifiers under the slm tree; the state change tick, new state and reason are
+		/// columns 1 to 3 of the state table entry.
 		/// </summary>
 		internal const string slmStateChangeTickOid		= slmStateTableEntryOid + ".1";
+		internal const string slmNewStateOid			= slmStateTableEntryOid + ".2";
+		internal const string slmStateChangeReasonOid	= slmStateTableEntryOid + ".3";
 
 		internal const string oidSysUpTime = "1.3.6.1.2.1.1.3";
 		#endregion
@@ -63,10 +66,27 @@ namespace WelmeRen
 		[AutoComplete(true)]
 		public SlmData GetSlmData( string ipAddress, string community )
 		{
-			// Returns a default struct whatever the address and community: null strings and zero
-			// numbers, with no query made.
+			// Reads the scalars and the first row of the state table. A device that does not
+			// answer throws SnmpException.
+			SnmpClient snmp = new SnmpClient( ipAddress, community );
 			SlmData slmData = new SlmData();
+			slmData.slmVersion = SnmpClient.AsString( snmp.Get( slmVersionOid + ".0" ) );
+			slmData.slmUptimePolicy = Convert.ToInt32( snmp.Get( slmUptimePolicyOid + ".0" ) );
+			slmData.slmStateChangeTick = Convert.ToInt64( GetFirstInstance( snmp, slmStateChangeTickOid ) );
+			slmData.slmNewState = Convert.ToInt32( GetFirstInstance( snmp, slmNewStateOid ) );
+			slmData.slmStateChangeReason = SnmpClient.AsString( GetFirstInstance( snmp, slmStateChangeReasonOid ) );
+			slmData.slmUpTime = Convert.ToInt64( snmp.Get( oidSysUpTime + ".0" ) );
 			return slmData;
+		}
+
+		private static object GetFirstInstance( SnmpClient snmp, string column )
+		{
+			string oid = column;
+			object value = snmp.GetNext( ref oid );
+			if( oid == null || !oid.StartsWith( column + "." ) ) {
+				throw new SnmpException( "The state table has no entry for " + column + "." );
+			}
+			return value;
 		}
 
 

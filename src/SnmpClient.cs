@@ -20,6 +20,7 @@ namespace Com.Intermec.SmartSystem
 		private const byte GetRequest = 0xA0;
 		private const byte GetNextRequest = 0xA1;
 		private const byte GetResponse = 0xA2;
+		private const int NoSuchName = 2;
 
 		private string m_sIpAddress;
 		private string m_sCommunity;
@@ -45,7 +46,8 @@ namespace Com.Intermec.SmartSystem
 		}
 
 		/// <summary>
-		/// Reads the object that follows oid; oid is moved on to the one that answered.
+		/// Reads the object that follows oid; oid is moved on to the one that answered, or to null
+		/// past the last object of the agent (SNMPv1 answers that with noSuchName).
 		/// </summary>
 		public object GetNext(ref string oid)
 		{
@@ -93,6 +95,11 @@ namespace Com.Intermec.SmartSystem
 					throw new SnmpException("The SNMP reply from " + m_sIpAddress + " answers another request.");
 				}
 				long errorStatus = DecodeInteger(Value(response[1], 0x02));
+				if (errorStatus == NoSuchName && pduType == GetNextRequest)
+				{
+					answeredOid = null;
+					return null;
+				}
 				if (errorStatus != 0)
 				{
 					throw new SnmpException("SNMP error status " + errorStatus + " from " + m_sIpAddress + " for " + oid + ".");
