@@ -113,7 +113,7 @@ namespace WelmeRen
 				parms[0] = new SqlParameter("@email", email);
 				// ExecuteScalar returns null for an unknown address, so the cast throws
 				// NullReferenceException instead of returning false.
-				nState = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT NotificationEnabled FROM EmailNotifications WHERE EmailAddress = @email" , parms);
+				nState = Convert.ToInt32((bool)SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT NotificationEnabled FROM EmailNotifications WHERE EmailAddress = @email" , parms));
 			}
 			// Any value other than Disabled (0) reads as enabled.
 			return nState == (int)NotificationStatus.Disabled ? false : true;

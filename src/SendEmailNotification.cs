@@ -164,6 +164,7 @@ namespace WelmeRen
 				email.Subject = sSubject;
 				email.Body = sBody;
 				email.Send(false);
+				AddLog(sSubject, String.Join(", ", Recipients));
 			}
 			catch(Exception x)
 			{
@@ -328,6 +329,7 @@ namespace WelmeRen
 					email.Subject = subject;
 					email.Body = message;
 					email.Send(false);
+					AddLog(subject, String.Join(", ", Recipients));
 				}
 			}
 			catch(Exception x)

@@ -18,7 +18,20 @@ namespace WelmeRen.Tests
 	/// </summary>
 	public class Server : IDisposable
 	{
+		/// <summary>
+		/// The event log is Mono's file-based one in a folder of this process; Mono cannot set
+		/// the log's size, so the first entry of a process is lost, and is written here.
+		/// </summary>
+		private static readonly string EventLogFolder = Path.Combine(Path.GetTempPath(), "welmeren-eventlog-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+
+		static Server()
+		{
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
+			Notify.writeEntryToLog("Tests start.", System.Diagnostics.EventLogEntryType.Information);
+		}
+
 		private readonly TextWriter m_OldError = Console.Error;
+		private readonly int m_nLogEntries = LogEntries().Length;
 		private readonly StringWriter m_Events = new StringWriter();
 
 		public Server()
@@ -52,6 +65,34 @@ namespace WelmeRen.Tests
 		public string Events
 		{
 			get { return m_Events.ToString(); }
+		}
+
+		/// <summary>
+		/// The text of the event log entries written since this server was made.
+		/// </summary>
+		public string Log
+		{
+			get
+			{
+				string[] entries = LogEntries();
+				string log = "";
+				for (int i = m_nLogEntries; i < entries.Length; i++)
+				{
+					log += File.ReadAllText(entries[i]);
+				}
+				return log;
+			}
+		}
+
+		private static string[] LogEntries()
+		{
+			if (!Directory.Exists(EventLogFolder))
+			{
+				return new string[0];
+			}
+			string[] entries = Directory.GetFiles(EventLogFolder, "*.log", SearchOption.AllDirectories);
+			Array.Sort(entries, delegate(string a, string b) { return File.GetLastWriteTimeUtc(a).CompareTo(File.GetLastWriteTimeUtc(b)); });
+			return entries;
 		}
 
 		public void Role(string role)
