@@ -186,9 +186,28 @@ namespace WelmeRen
 					return sResult;
 				}
 			}
-			// The setter writes nothing; assigned ranges are not stored.
+			// The setter takes the same form and replaces the ranges held before with those given.
 			[AutoComplete(true)]
-			set{ContextUtil.SetComplete();}
+			set
+			{
+				if (!m_bConstructed) throw new InvalidOperationException("Object not constructed");
+				DataSet ds = new DataSet();
+				ds.ReadXml(new StringReader(value));
+				using(SqlConnection cnn = new SqlConnection(m_sConnectString))
+				{
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "DELETE FROM DiscoveryRanges");
+					foreach (DataTable table in ds.Tables)
+					{
+						foreach (DataRow row in table.Rows)
+						{
+							SqlParameter[] sqlParams = { new SqlParameter("@start", row["StartAddress"]), new SqlParameter("@end", row["EndAddress"]) };
+							SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "INSERT INTO DiscoveryRanges (StartAddress, EndAddress) VALUES (@start, @end)", sqlParams);
+						}
+					}
+				}
+				ds.Dispose();
+				ContextUtil.SetComplete();
+			}
 		}
 		
 		/// <summary>

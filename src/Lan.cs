@@ -62,7 +62,7 @@ namespace WelmeRen
             {
                 SqlParameter[] parms = new SqlParameter[] {new SqlParameter("@lanid", lanID)};
                 // Returns null when no row matches or the column is NULL.
-                community = (string)SqlHelper.ExecuteScalar(cn, CommandType.Text, "SELECT DefaultReadCommunity FROM Lans WHERE LanID = @lanid", parms);
+                community = SqlHelper.ExecuteScalar(cn, CommandType.Text, "SELECT DefaultReadCommunity FROM Lans WHERE LanID = @lanid", parms) as string;
             }
 
             return(community);
@@ -81,7 +81,7 @@ namespace WelmeRen
             using(SqlConnection cn = new SqlConnection(m_sConnectString))
             {
                 SqlParameter[] parms = new SqlParameter[] {new SqlParameter("@lanid", lanID)};
-                community = (string)SqlHelper.ExecuteScalar(cn, CommandType.Text, "SELECT DefaultWriteCommunity FROM Lans WHERE LanID = @lanid", parms);
+                community = SqlHelper.ExecuteScalar(cn, CommandType.Text, "SELECT DefaultWriteCommunity FROM Lans WHERE LanID = @lanid", parms) as string;
             }
 
             return(community);

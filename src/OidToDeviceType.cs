@@ -894,8 +894,7 @@ namespace WelmeRen
 
 		/// <summary>
 		/// Returns the stored description document for an exact type, family and model, with no
-		/// wildcard fallback. It returns null when no row matches; when the column is DBNull the
-		/// cast throws.
+		/// wildcard fallback. It returns null when no row matches or the row has no document.
 		/// </summary>
 		[AutoComplete]
 		public string GetComponentXmlString (string type, string family, string model)
@@ -914,10 +913,10 @@ namespace WelmeRen
                 myParms[1] = new SqlParameter ("@family", family);
                 myParms[2] = new SqlParameter ("@model", model);
 
-                s = (string) SqlHelper.ExecuteScalar(conn,
+                s = SqlHelper.ExecuteScalar(conn,
                     CommandType.Text,
                     "SELECT XmlString FROM OidToDeviceType WHERE UidType = @type AND UidFamily = @family AND UidModel = @model",
-                    myParms);
+                    myParms) as string;
             }
 
             return s;

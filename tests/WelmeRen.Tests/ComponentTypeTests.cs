@@ -21,6 +21,8 @@ namespace WelmeRen.Tests
 				// A device of a type known only by its wildcard entry is catalogued with its asset message.
 				Assert.Equal(Store.HandheldAsset, types.GetComponentXmlString("Terminal", "CK", "CK31"));
 				Assert.Equal(5, types.GetKnownDevices().Length);
+				// A type known only from the icon inventory has no definition.
+				Assert.Null(types.GetComponentXmlString("Printer", "PM", "PM4i"));
 
 				string type, family, model, iconOn, iconBlink, iconOff, iconDisc, modelDisplay, categoryDisplay, iconBusy;
 				types.GetKnownDeviceAttributesByTfm2("B4E153797A09441CB21ACAB11984D6716864257B", out type, out family, out model, out iconOn,

@@ -54,6 +54,10 @@ namespace WelmeRen.Tests
 				Assert.Equal("w2", lan.GetDefaultWriteCommunity(site));
 				Assert.False(lan.IsRemoteFolder(site));
 				Assert.False(lan.IsRemoteFolder(lans.AddLan("Local", "r", "w", 1)));
+
+				int site2 = lans.AddLan("NoCommunities", null, null, 1);
+				Assert.Null(lan.GetDefaultReadCommunity(site2));
+				Assert.Null(lan.GetDefaultWriteCommunity(site2));
 			}
 		}
 

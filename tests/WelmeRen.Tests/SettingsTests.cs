@@ -37,6 +37,25 @@ namespace WelmeRen.Tests
 		}
 
 		[Fact]
+		public void DiscoveryRangesAreReplacedByThoseGiven()
+		{
+			using (Server server = new Server())
+			using (GlobalConfiguration settings = new GlobalConfiguration())
+			{
+				string two = settings.IPRanges.Replace("</DataSetIpRanges>",
+					"<TableIpRanges><StartAddress>127.0.0.10</StartAddress><EndAddress>127.0.0.20</EndAddress></TableIpRanges>"
+					+ "<TableIpRanges><StartAddress>127.0.1.10</StartAddress><EndAddress>127.0.1.20</EndAddress></TableIpRanges></DataSetIpRanges>");
+				settings.IPRanges = two;
+				Assert.Contains("<StartAddress>127.0.0.10</StartAddress>", settings.IPRanges);
+				Assert.Contains("<EndAddress>127.0.1.20</EndAddress>", settings.IPRanges);
+
+				settings.IPRanges = "<DataSetIpRanges><TableIpRanges><StartAddress>127.0.2.1</StartAddress><EndAddress>127.0.2.9</EndAddress></TableIpRanges></DataSetIpRanges>";
+				Assert.Equal(1, (long)server.Sql("SELECT COUNT(*) FROM DiscoveryRanges"));
+				Assert.Contains("<StartAddress>127.0.2.1</StartAddress>", settings.IPRanges);
+			}
+		}
+
+		[Fact]
 		public void LogArchiveSettingsAreStored()
 		{
 			using (Server server = new Server())
