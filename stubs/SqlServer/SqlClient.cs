@@ -43,7 +43,7 @@ namespace System.Data.SqlClient
 			string file = Path.Combine(String.IsNullOrEmpty(folder) ? Environment.CurrentDirectory : folder, database.Groups[1].Value.Trim() + ".db");
 			try
 			{
-				m_Connection = new SqliteConnection("Data Source=" + file + ";FailIfMissing=True;Default Timeout=30;Synchronous=Normal");
+				m_Connection = new SqliteConnection("Data Source=" + file + ";FailIfMissing=True;Default Timeout=30");
 				m_Connection.Open();
 			}
 			catch (Exception e)
