@@ -267,6 +267,20 @@ namespace WelmeRen
             }   //   end  using
             return returnValue;
         }
+
+        /// <summary>
+        /// Whether the caller is in the tool's minimum role or above, as the tool lists require
+        /// </summary>
+        /// <param name="toolName">string containing tool name to look up</param>
+        private bool isCallerInMinimumRole(string toolName)
+        {
+            string minimumRole = getMinimumRole(toolName).ToLower();
+            bool isManager = SecurityCallContext.CurrentCall.IsCallerInRole("Manager") ||
+                SecurityCallContext.CurrentCall.IsCallerInRole("Administrator");
+            return (minimumRole.StartsWith("user") && (isManager || SecurityCallContext.CurrentCall.IsCallerInRole("User"))) ||
+                (minimumRole.StartsWith("manager") && isManager) ||
+                (minimumRole.StartsWith("administrator") && SecurityCallContext.CurrentCall.IsCallerInRole("Administrator"));
+        }
 		/// <summary>
 		/// Remove a tool from the registry
 		/// </summary>
@@ -365,7 +379,7 @@ namespace WelmeRen
 				// next, we will iterate through all *Info*.xml files in <toolfolder>.
 				// For each file, we will read the definition, and add it to the DTST table
 				// and it's supported components to the SupportedUserDefinedTool table
-                RegistryKey reg = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SOFTWARE_STORE);
+                using (RegistryKey reg = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SOFTWARE_STORE))
                 {
                     string root = (string)reg.GetValue("RootPath");
                     string toolFolder = root + "Tools";
@@ -425,14 +439,14 @@ namespace WelmeRen
                                         // now do supported components
                                         // create a document fragment for the supported components
                                         supportedComponentsListNode = dstoolParser.findNode("//SupportedComponents");
-                                        // iterate through nodes of supported components
-                                        foreach (XmlNode componentNode in supportedComponentsListNode)
+                                        // iterate through the supported component elements, passing over comments
+                                        foreach (XmlNode componentNode in supportedComponentsListNode.SelectNodes("*"))
                                         {
                                             // read type,family, model to call the method
                                             // addSupportedComponentEntry
-                                            string type = componentNode.Attributes["Type"].Value;
-                                            string family = componentNode.Attributes["Family"].Value;
-                                            string model = componentNode.Attributes["Model"].Value;
+                                            string type = componentNode.Attributes["Type"]?.Value;
+                                            string family = componentNode.Attributes["Family"]?.Value;
+                                            string model = componentNode.Attributes["Model"]?.Value;
                                             string toolPath = null;
                                             string arguments = null;
                                             XmlDocument componentXMLString = new XmlDocument();
@@ -1043,6 +1057,11 @@ namespace WelmeRen
                     commandLineArguments = "";
                     return "";
                 }
+                if (!isCallerInMinimumRole(toolName))
+                {
+                    commandLineArguments = "Error: User does not have permission to use " + toolName + ".";
+                    return String.Empty;
+                }
                 string path = getToolPathForSupportedComponent(toolName, targetName, isNotSoftwareDataFile);
                 string template = GetToolCommandTemplateForSupportedComponent(toolName, targetName, isNotSoftwareDataFile);
                 // for non network device component, find the name then replace the name
@@ -1115,6 +1134,11 @@ namespace WelmeRen
             commandLine = String.Empty;
             try
             {
+                if (!isCallerInMinimumRole(toolName))
+                {
+                    commandLine = "Error: User does not have permission to use " + toolName + ".";
+                    return String.Empty;
+                }
                 string toolXmlDefinition = GetDefinitionXml(toolName);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
@@ -1253,6 +1277,11 @@ namespace WelmeRen
             {
                 Notify.writeEntryToLog("Received request for the command line arguments to launch tool " +
                     toolName + " for license " + license, EventLogEntryType.Information);
+                if (!isCallerInMinimumRole(toolName))
+                {
+                    commandLine = "Error: User does not have permission to use " + toolName + ".";
+                    return String.Empty;
+                }
                 targetName = getToolPathForLicense(toolName, license);
                 string template = getToolCommandTemplateForLicense(toolName, license);
                 commandLine = template.Replace("%license%", license);

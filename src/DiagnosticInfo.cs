@@ -170,7 +170,7 @@ namespace WelmeRen
 			catch(Exception e)
 			{
 				Notify.writeEntryToLog(e.GetType() + " while adding a diagnostic entry.\n" + e.ToString(), EventLogEntryType.Error);
-				return;
+				throw;
 			}
 		}
 
@@ -184,18 +184,19 @@ namespace WelmeRen
 
 			try
 			{
+				//Open the registry key for Software Store.
+				RegistryKey subKey = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SOFTWARE_STORE, false);
+
+				//Get RootPath
+				string rootPath = (string)subKey.GetValue("RootPath");
+				subKey.Close();
+
 				//Clear all old diagnostics
 				using (SqlConnection conn = new SqlConnection(m_sConnectString))
 				{
 					// Delete them!
 					SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "DELETE FROM Diagnostics");
 				}
-
-				//Open the registry key for Software Store.
-				RegistryKey subKey = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SOFTWARE_STORE, false);
-
-				//Get RootPath
-				string rootPath = (string)subKey.GetValue("RootPath");
 
 				//Compose the Diagnostics directory
 				string DiagnosticsDir = rootPath + "Diagnostics";
@@ -256,6 +257,8 @@ namespace WelmeRen
 											{
 												if (node.Name == "SupportedReason")
 												{
+													reason = null;
+													file = null;
 													//Reason definition.  We just need the reason,
 													//filepath, and TFM.
 													XmlDocument innerDoc = new XmlDocument();
@@ -307,6 +310,7 @@ namespace WelmeRen
 			catch(Exception e)
 			{
 				Notify.writeEntryToLog("Exception in UpdateKnownDiagnostics: " + e.ToString() + "\n" + e.Message, EventLogEntryType.Error);
+				throw;
 			}
 		}
 

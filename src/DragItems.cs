@@ -707,6 +707,7 @@ namespace WelmeRen
 				// Parse software files over whole software store
 				RegistryKey softwareStore = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SOFTWARE_STORE, false); // throws if unable
 				string rootPath = (string)softwareStore.GetValue("RootPath"); // throws if unable
+				softwareStore.Close();
 				// RootPath is concatenated without a separator, so it must end with one:
 				// "C:\Store\" gives "C:\Store\Software".
 				string dataPath = rootPath + "Software";
@@ -1271,7 +1272,7 @@ namespace WelmeRen
             }
 
             //disallow renaming AutoDeploy bundles
-            if (GetModel(oldName).ToLower() == "autodeployconfig")
+            if (String.Compare(GetModel(oldName), "autodeployconfig", true) == 0)
             {
                 throw new ApplicationException("Error: AutoDeploy bundles may not be renamed.");
             }
@@ -1288,7 +1289,7 @@ namespace WelmeRen
 
                 "\t\t\t\t<xsl:template match=\"GuiFileName\">\r\n" +
                 "\t\t\t\t\t<xsl:element name=\"GuiFileName\">\r\n" +
-                "\t\t\t\t\t\t<xsl:text>" + newName + "</xsl:text>\r\n" +
+                "\t\t\t\t\t\t<xsl:text>" + System.Security.SecurityElement.Escape(newName) + "</xsl:text>\r\n" +
                 "\t\t\t\t\t</xsl:element>\r\n" +
                 "\t\t\t\t</xsl:template>\r\n" +
 
@@ -1456,8 +1457,8 @@ namespace WelmeRen
         #region renameBackup
         /// <summary>
         /// Moves the backup's folder to the new name and rewrites the paths recorded for it. Every
-        /// failure, including the store check, is logged as a warning and swallowed, so
-        /// RenameDragItem returns normally either way.
+        /// failure, including the store check, is logged as a warning and rethrown, so
+        /// RenameDragItem fails with it.
         /// </summary>
         private void renameBackup(string oldName, string newName)
         {
@@ -1469,6 +1470,7 @@ namespace WelmeRen
                 // get SoftwareStore Root Path
                 RegistryKey softwareStore = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SOFTWARE_STORE, false);
                 string rootPath = (string)softwareStore.GetValue("RootPath");
+                softwareStore.Close();
 
 
                 // do expensive file work
@@ -1502,12 +1504,12 @@ namespace WelmeRen
                     // Tells .NET where to find name/content directory values and what to change them to
                     "\t\t\t\t<xsl:template match=\"GuiFileName\">\r\n" +
                     "\t\t\t\t\t<xsl:element name=\"GuiFileName\">\r\n" +
-                    "\t\t\t\t\t\t<xsl:text>" + newName + "</xsl:text>\r\n" +
+                    "\t\t\t\t\t\t<xsl:text>" + System.Security.SecurityElement.Escape(newName) + "</xsl:text>\r\n" +
                     "\t\t\t\t\t</xsl:element>\r\n" +
                     "\t\t\t\t</xsl:template>\r\n" +
                     "\t\t\t\t<xsl:template match=\"ContentDirectory\">\r\n" +
                     "\t\t\t\t\t<xsl:element name=\"ContentDirectory\">\r\n" +
-                    "\t\t\t\t\t\t<xsl:text>" + newFolderName + "</xsl:text>\r\n" +
+                    "\t\t\t\t\t\t<xsl:text>" + System.Security.SecurityElement.Escape(newFolderName) + "</xsl:text>\r\n" +
                     "\t\t\t\t\t</xsl:element>\r\n" +
                     "\t\t\t\t</xsl:template>\r\n" +
 
@@ -1621,11 +1623,12 @@ namespace WelmeRen
                             Notify.writeEntryToLog("Exception rolling back transaction in renameDragItem:\n" + e1, EventLogEntryType.Error);
                         }
 
-                        //attempt to restore original XML file, logging any failure
+                        //attempt to restore original XML file and folder, logging any failure
                         try
                         {
                             File.Delete(xmlFilePath);
                             File.Move(xmlFilePath + ".save", xmlFilePath);
+                            Directory.Move(newFolderName, oldFolderName);
                         }
                         catch (Exception e2)
                         {
@@ -1647,6 +1650,7 @@ namespace WelmeRen
             catch (Exception e)
             {
                 Notify.writeEntryToLog("Exception while renaming backup software from " + oldName + " to " + newName + "\r\n" + e, EventLogEntryType.Warning);
+                throw;
             }
         }//done with renaming backups
         #endregion
@@ -1863,6 +1867,7 @@ namespace WelmeRen
                 bool foundUsableDefinitionFile = false;
                 bool foundTargetComponents = false;
                 bool upgradeMessageFound = false;
+                bool upgradeRequestSent = false;
 
                 //Get the list of upgrade servers
                 ArrayList concatenatedQueueNameUpgraderList = new ArrayList();
@@ -1947,12 +1952,13 @@ namespace WelmeRen
                                         {
                                             string response = this.processUpgradeForGroup(upgraderConcatenatedQueueName, upgraderDefinitionXml,
                                                 upgradeeConcatenatedQueueNames, messageName, softwareName);
-                                            // null means the request was sent or failed inside the
-                                            // helper; both cases move on to the next upgrader.
-                                            // Only tool arguments end the loop early.
-                                            if (response == null)
+                                            // Empty means the request was sent, null that it failed
+                                            // inside the helper; both cases move on to the next
+                                            // upgrader. Only tool arguments end the loop early.
+                                            if (response == null || response == String.Empty)
                                             {
                                                 //Continue with the next upgrader
+                                                upgradeRequestSent |= (response != null);
                                             }
                                             else
                                             {
@@ -1964,9 +1970,10 @@ namespace WelmeRen
                                             string concatenatedQueueNameOfUpgradee = (string)upgradeeConcatenatedQueueNames[0];
                                             string response = this.processUpgradeForSingleComponent(upgraderConcatenatedQueueName,
                                                 upgraderDefinitionXml, concatenatedQueueNameOfUpgradee, messageName, softwareName);
-                                            if (response == null)
+                                            if (response == null || response == String.Empty)
                                             {
                                                 //Continue with the next upgrader
+                                                upgradeRequestSent |= (response != null);
                                             }
                                             else
                                             {
@@ -2021,6 +2028,10 @@ namespace WelmeRen
                 {
                     explanation = explanation + "Error: No upgrade message names that are compatible with the components in the target folder could be found in the definition file for the selected software.  ";
                 }
+                else if (!upgradeRequestSent)
+                {
+                    explanation = explanation + "Error: The upgrade message could not be expanded over the target components, so no upgrade request was sent.  ";
+                }
             }
             catch (Exception e)
             {
@@ -2033,8 +2044,8 @@ namespace WelmeRen
 
         #region executefolderhelpers
         /// <summary>
-        /// Finds the first queue name in NetworkDevices that starts with the client name, e.g.
-        /// client "Up1" matches queue "Up1..." but also "Up10...". A null client name gives null
+        /// Finds the first queue name in NetworkDevices whose client name is the given one, e.g.
+        /// client "Up1" matches queue "Up1..." but not "Up10...". A null client name gives null
         /// without a query.
         /// </summary>
         private string getUpgraderConcatenatedQueueNameFromClientName(string upgraderClientName)
@@ -2057,12 +2068,14 @@ namespace WelmeRen
                     }
                     reader.Close();
                 }
+                using (NetworkDevice nd = new NetworkDevice())
                 for (int i = 0; i < concatenatedQueueList.Count; i++)
                 {
                     string nextConcatenatedQueueName = (string)concatenatedQueueList[i];
                     // StartsWith with no comparison argument uses the current culture and is
-                    // case-sensitive.
-                    if (nextConcatenatedQueueName.StartsWith(upgraderClientName))
+                    // case-sensitive. The client name's stored length tells it from a longer one.
+                    if (nextConcatenatedQueueName.StartsWith(upgraderClientName) &&
+                        nd.GetClientNameFromQueueName(nextConcatenatedQueueName) == upgraderClientName)
                     {
                         retVal = nextConcatenatedQueueName;
                         break;
@@ -2146,7 +2159,7 @@ namespace WelmeRen
         /// <param name="componentToUpgrade"></param>
         /// <param name="messageName"></param>
         /// <param name="softwareName"></param>
-        /// <returns>Tool launch arguments if the message uses a filter tool, null string otherwise.</returns>
+        /// <returns>Tool launch arguments if the message uses a filter tool, an empty string if the request was sent, null otherwise.</returns>
         private string processUpgradeForSingleComponent(string upgraderConcatenatedQueueName, string upgraderDefinitionXml, string componentToUpgrade, string messageName, string softwareName)
         {
             string retVal = null;
@@ -2234,6 +2247,7 @@ namespace WelmeRen
                                 Notify.writeEntryToLog("Sending upgrade request for one device to " + upgraderConcatenatedQueueName + ".\nAction: " + action + "\nMessage:\n" + unExpandedXml, EventLogEntryType.Information);
                                 n.OnRequestForIQueueWrite(unExpandedXml, upgraderConcatenatedQueueName, action);
                             }
+                            retVal = String.Empty;
                         }
                     }
                     else
@@ -2282,7 +2296,7 @@ namespace WelmeRen
         /// <param name="componentsToUpgrade"></param>
         /// <param name="messageName"></param>
         /// <param name="softwareName"></param>
-        /// <returns>Tool launch arguments if the message uses a filter tool, null string otherwise.</returns>
+        /// <returns>Tool launch arguments if the message uses a filter tool, an empty string if the request was sent, null otherwise.</returns>
         private string processUpgradeForGroup(string upgraderConcatenatedQueueName, string upgraderDefinitionXml, ArrayList componentsToUpgrade, string messageName, string softwareName)
         {
             string retVal = null;
@@ -2341,6 +2355,8 @@ namespace WelmeRen
                             reader.Close();
                         }
                         //Done getting list of possible TFM combinations this software can upgrade
+                        // A device matched by several rows goes into the DeviceList of the first only.
+                        ArrayList placedDevices = new ArrayList();
                         foreach (ArrayList nextTFMandContentDir in compatibleComponentTFMList)
                         {
                             string type = (string)nextTFMandContentDir[0];
@@ -2366,9 +2382,10 @@ namespace WelmeRen
                                     (compFamily == family || family == "*");
                                 bool componentModelPatternMatch =
                                     (compModel == model || model == "*");
-                                if (componentTypePatternMatch && componentFamilyPatternMatch && componentModelPatternMatch)
+                                if (componentTypePatternMatch && componentFamilyPatternMatch && componentModelPatternMatch && !placedDevices.Contains(targetComponentQueueName))
                                 {
                                     targetDevicesForThisTFM.Add(targetComponentQueueName);
+                                    placedDevices.Add(targetComponentQueueName);
                                 }
 
                             }
@@ -2489,6 +2506,7 @@ namespace WelmeRen
                                  Notify.writeEntryToLog("Sending upgrade request for multiple devices to " + upgraderConcatenatedQueueName + ".\nAction: " + action + "\nMessage:\n" + evenLaterUpgradeXmlString, EventLogEntryType.Information);
                                  n.OnRequestForIQueueWrite(evenLaterUpgradeXmlString, upgraderConcatenatedQueueName, action);
                              }
+                             retVal = String.Empty;
                          }
                      }
                     //Else, don't send an IQMessage

@@ -78,8 +78,8 @@ namespace WelmeRen
 
 
         /// <summary>
-        /// Returns the numeric Type for a text UidType, or -1 when the query fails with a
-        /// SqlException or the scalar cannot be cast to int.
+        /// Returns the numeric Type for a text UidType, or -1 when no row has the UidType, the
+        /// query fails with a SqlException or the scalar cannot be cast to int.
         /// </summary>
         [AutoComplete]
 		public int GetDeviceType (
@@ -109,10 +109,10 @@ namespace WelmeRen
 
                     // Only the first matching row's Type is used when several rows share the
                     // UidType.
-                    deviceType = (int) SqlHelper.ExecuteScalar (conn,
+                    deviceType = (int) (SqlHelper.ExecuteScalar (conn,
                         CommandType.Text,
                         "SELECT Type FROM OidToDeviceType where UidType = @uidType",
-                        myParms);
+                        myParms) ?? deviceType);
                 }
             }
             catch (SqlException)
@@ -416,6 +416,7 @@ namespace WelmeRen
             // any component is processed.
             RegistryKey key = Registry.LocalMachine.OpenSubKey ( OidToDeviceType.REGISTRY_KEY_SOFTWARE_STORE, false);
 			string rootPath = (string) key.GetValue ("RootPath");
+			key.Close ();
 			string componentsDir = rootPath + "Components";
 			string [] dirs;
 
@@ -629,6 +630,7 @@ namespace WelmeRen
             string logMessage = string.Empty;
             RegistryKey key = Registry.LocalMachine.OpenSubKey ( OidToDeviceType.REGISTRY_KEY_SOFTWARE_STORE, false);
 			string rootPath = (string) key.GetValue ("RootPath");
+			key.Close ();
 			string iconDir = rootPath + "Icons\\";
 			string inventoryFile = iconDir + "SS_INFO.XML";
             XmlDocument doc = new XmlDocument();
@@ -654,60 +656,58 @@ namespace WelmeRen
                     string iconDisc = null;
                     string iconBusy = null;
 
-                    // Attribute names are matched in lower case, as XML names are case sensitive.
-                    // For example "guiModel" in a file would not match "guimodel".
+                    // XML names are case sensitive, so each name made of two words is looked up
+                    // in lower case and, failing that, in the documented camel case ("guiModel").
                     XmlAttributeCollection deviceAttrs = device.Attributes;
                     XmlAttribute deviceAttr = deviceAttrs [ "type" ];
                     if (deviceAttr != null)
                     {
-                        // InnerXml keeps entity escapes as written, so a value containing "&amp;"
-                        // is stored with the escape.
-                        type = deviceAttr.InnerXml;
+                        type = deviceAttr.Value;
                     }
                     deviceAttr = deviceAttrs [ "family" ];
                     if (deviceAttr != null)
                     {
-                        family = deviceAttr.InnerXml;
+                        family = deviceAttr.Value;
                     }
                     deviceAttr = deviceAttrs [ "model" ];
                     if (deviceAttr != null)
                     {
-                        model = deviceAttr.InnerXml;
+                        model = deviceAttr.Value;
                     }
-                    deviceAttr = deviceAttrs [ "guimodel" ];
+                    deviceAttr = deviceAttrs [ "guimodel" ] ?? deviceAttrs [ "guiModel" ];
                     if (deviceAttr != null)
                     {
-                        guiModel = deviceAttr.InnerXml;
+                        guiModel = deviceAttr.Value;
                     }
-                    deviceAttr = deviceAttrs [ "guicategory" ];
+                    deviceAttr = deviceAttrs [ "guicategory" ] ?? deviceAttrs [ "guiCategory" ];
                     if (deviceAttr != null)
                     {
-                        guiCategory = deviceAttr.InnerXml;
+                        guiCategory = deviceAttr.Value;
                     }
-                    deviceAttr = deviceAttrs [ "iconon" ];
+                    deviceAttr = deviceAttrs [ "iconon" ] ?? deviceAttrs [ "iconOn" ];
                     if (deviceAttr != null)
                     {
-                        iconOn = deviceAttr.InnerXml;
+                        iconOn = deviceAttr.Value;
                     }
-                    deviceAttr = deviceAttrs [ "iconblink" ];
+                    deviceAttr = deviceAttrs [ "iconblink" ] ?? deviceAttrs [ "iconBlink" ];
                     if (deviceAttr != null)
                     {
-                        iconBlink = deviceAttr.InnerXml;
+                        iconBlink = deviceAttr.Value;
                     }
-                    deviceAttr = deviceAttrs [ "iconoff" ];
+                    deviceAttr = deviceAttrs [ "iconoff" ] ?? deviceAttrs [ "iconOff" ];
                     if (deviceAttr != null)
                     {
-                        iconOff = deviceAttr.InnerXml;
+                        iconOff = deviceAttr.Value;
                     }
-                    deviceAttr = deviceAttrs [ "icondisconnected" ];
+                    deviceAttr = deviceAttrs [ "icondisconnected" ] ?? deviceAttrs [ "iconDisconnected" ];
                     if (deviceAttr != null)
                     {
-                        iconDisc = deviceAttr.InnerXml;
+                        iconDisc = deviceAttr.Value;
                     }
-                    deviceAttr = deviceAttrs["iconbusy"];
+                    deviceAttr = deviceAttrs["iconbusy"] ?? deviceAttrs["iconBusy"];
                     if (deviceAttr != null)
                     {
-                        iconBusy = deviceAttr.InnerXml;
+                        iconBusy = deviceAttr.Value;
                     }
 
 

@@ -17,10 +17,11 @@ namespace WelmeRen.Tests
 				types.UpdateKnownDevices();
 
 				Assert.Equal(0, types.GetDeviceType("Terminal"));
+				Assert.Equal(-1, types.GetDeviceType("Scanner"));
 				Assert.Contains("<GuiModel>CK30 Handheld Computer</GuiModel>", types.GetComponentXmlString("Terminal", "CK", "CK30"));
 				// A device of a type known only by its wildcard entry is catalogued with its asset message.
 				Assert.Equal(Store.HandheldAsset, types.GetComponentXmlString("Terminal", "CK", "CK31"));
-				Assert.Equal(5, types.GetKnownDevices().Length);
+				Assert.Equal(6, types.GetKnownDevices().Length);
 				// A type known only from the icon inventory has no definition.
 				Assert.Null(types.GetComponentXmlString("Printer", "PM", "PM4i"));
 
@@ -32,6 +33,8 @@ namespace WelmeRen.Tests
 				Assert.Equal(server.Folder + @"\Icons\p-busy.ico", iconBusy);
 				Assert.Equal("PM4i Printer", modelDisplay);
 				Assert.Equal("Printers", categoryDisplay);
+				// The inventory's attributes may also be written in the documented camel case.
+				Assert.Equal("PX4i Printer", server.Sql("SELECT ModelString FROM OidToDeviceType WHERE UidModel = 'PX4i'"));
 			}
 		}
 

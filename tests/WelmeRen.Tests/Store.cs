@@ -43,7 +43,8 @@ namespace WelmeRen.Tests
 				+ "<Message Name=\"Broken\" Action=\"Install\"><Upgrade><Target>%Missing%</Target></Upgrade></Message></ComponentDefinition>");
 			server.WriteFile(@"Software\Backup\ss_info.xml", Software("Backup 1", "Package", "Backup", "Backup"));
 			server.WriteFile(@"Icons\SS_INFO.XML", "<component_definitions><component type=\"Printer\" family=\"PM\" model=\"PM4i\" guimodel=\"PM4i Printer\" guicategory=\"Printers\" "
-				+ "iconon=\"p-on.ico\" iconblink=\"p-blink.ico\" iconoff=\"p-off.ico\" icondisconnected=\"p-disc.ico\" iconbusy=\"p-busy.ico\"/></component_definitions>");
+				+ "iconon=\"p-on.ico\" iconblink=\"p-blink.ico\" iconoff=\"p-off.ico\" icondisconnected=\"p-disc.ico\" iconbusy=\"p-busy.ico\"/><component type=\"Printer\" family=\"PX\" model=\"PX4i\" "
+				+ "guiModel=\"PX4i Printer\" guiCategory=\"Printers\" iconOn=\"x-on.ico\" iconBlink=\"x-blink.ico\" iconOff=\"x-off.ico\" iconDisconnected=\"x-disc.ico\" iconBusy=\"x-busy.ico\"/></component_definitions>");
 			server.WriteFile(@"Diagnostics\Battery\ss_diag.xml", "<Diagnostics><Diagnostic Type=\"Terminal\" Family=\"CK\" Model=\"*\"><SupportedReason><Reason>Ready</Reason>"
 				+ "<File>ready.htm</File></SupportedReason></Diagnostic></Diagnostics>");
 		}

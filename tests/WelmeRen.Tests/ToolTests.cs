@@ -65,6 +65,13 @@ namespace WelmeRen.Tests
 			using (DeviceTypeSpecificTools tools = new DeviceTypeSpecificTools())
 			{
 				string arguments;
+				// Reset is for Administrators only, however its name reaches the server.
+				server.Role("User");
+				Assert.Equal("", tools.GetToolPathAndCommandLineArguments("Reset", "SS_ClientCORE01", out arguments));
+				Assert.StartsWith("Error: User does not have permission", arguments);
+				Assert.DoesNotContain("WriteToIQueueRequested", server.Events);
+
+				server.Role("Administrator");
 				Assert.Equal("", tools.GetToolPathAndCommandLineArguments("Reset", "SS_ClientCORE01", out arguments));
 				Assert.Contains("event: WriteToIQueueRequested(<Reset Host=\"radio-a\" Reason=\"Ready &amp; waiting\"/>, SS_ClientCORE01, null)", server.Events);
 
