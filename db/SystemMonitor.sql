@@ -36,8 +36,6 @@ CREATE TABLE Lans (
 	IsRemote              bit           NOT NULL DEFAULT 0
 );
 
--- The community setters write ReadCommunityString and WriteCommunityString, the getters read
--- ReadCommunity and WriteCommunity: both names give the same value.
 CREATE TABLE NetworkDevices (
 	LanID                int            NOT NULL,
 	QueueName            nvarchar(255)  COLLATE NOCASE NULL,
@@ -63,10 +61,8 @@ CREATE TABLE NetworkDevices (
 	SiteName             nvarchar(255)  COLLATE NOCASE NULL DEFAULT '',
 	SspbVersion          nvarchar(64)   COLLATE NOCASE NULL DEFAULT '',
 	ServerVersion        nvarchar(64)   COLLATE NOCASE NULL DEFAULT '',
-	ReadCommunityString  nvarchar(255)  COLLATE NOCASE NULL DEFAULT '',
-	WriteCommunityString nvarchar(255)  COLLATE NOCASE NULL DEFAULT '',
-	ReadCommunity        nvarchar(255)  GENERATED ALWAYS AS (ReadCommunityString) VIRTUAL,
-	WriteCommunity       nvarchar(255)  GENERATED ALWAYS AS (WriteCommunityString) VIRTUAL
+	ReadCommunity        nvarchar(255)  COLLATE NOCASE NULL DEFAULT '',
+	WriteCommunity       nvarchar(255)  COLLATE NOCASE NULL DEFAULT ''
 );
 CREATE INDEX IX_NetworkDevices_QueueName ON NetworkDevices (QueueName);
 CREATE INDEX IX_NetworkDevices_IPAddress ON NetworkDevices (IPAddress);

@@ -325,10 +325,10 @@ namespace WelmeRen
 					}
 				}
 			}
-			catch(Exception x)
+			catch(Exception)
 			{
-				// Rethrowing with throw x resets the stack trace to this line.
-				throw x;
+				// Rethrown as it is, keeping its stack trace.
+				throw;
 			}
 			finally
 			{

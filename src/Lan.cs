@@ -433,20 +433,19 @@ namespace WelmeRen
             }
 
             string[] deviceList = null;
-            // Dispose runs only when the loop completes; an exception thrown by an update skips
-            // it.
-            NetworkDevice nd = new NetworkDevice();
-
-            deviceList = GetDeviceList(lanID);
-
-            if(null != deviceList) 
+            // Disposed on every path, an exception thrown by an update included.
+            using (NetworkDevice nd = new NetworkDevice())
             {
-                foreach(string queueName in deviceList) 
+                deviceList = GetDeviceList(lanID);
+
+                if(null != deviceList) 
                 {
-                    nd.UpdateDeviceStatusByQueueName(queueName, true);
+                    foreach(string queueName in deviceList) 
+                    {
+                        nd.UpdateDeviceStatusByQueueName(queueName, true);
+                    }
                 }
             }
-            nd.Dispose();
         }
 
         [AutoComplete()]

@@ -307,8 +307,9 @@ namespace WelmeRen
 					result = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT LanID FROM Lans WHERE ParentLanID = @parent AND Name = @name", aySQLParams);
 				}
 			}
-			catch
+			catch(NullReferenceException)
 			{
+				// No such folder.
 			}
 			return result;
 		}
@@ -390,7 +391,6 @@ namespace WelmeRen
 			using(Notify notify = new Notify())
 			{
 				notify.OnFolderRemove(lanID, parentLan);
-				notify.OnFolderRemove(lanID, parentLan);
 
 				// Propogate new Lan state up the tree.
 				using(Lan lan = new Lan())
@@ -425,6 +425,15 @@ namespace WelmeRen
 			{
 				// Get name -- Verify folder exists
 				lan.GetName(lanID);	// throws if folder not found.
+
+				// Nor inside one of its own sub-folders: the new parent's parents must not hold it.
+				for(count = newParentLan; count > 0; count = lan.GetParentLanID(count))
+				{
+					if(count == lanID)
+					{
+						throw new InvalidOperationException("Cannot move a folder inside of itself");
+					}
+				}
 
 				// Get parent folder. May be used later in notification.
 				oldParentLan = lan.GetParentLanID(lanID);

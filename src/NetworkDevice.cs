@@ -498,9 +498,8 @@ namespace WelmeRen
                 parms[0] = new SqlParameter("@ipaddr", ipAddress);
                 parms[1] = new SqlParameter("@commstr", community);
                 
-                // Writes ReadCommunityString, while GetReadCommunityString reads the ReadCommunity
-                // column. The two names differ.
-                SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "UPDATE NetworkDevices SET ReadCommunityString = @commstr WHERE IPAddress = @ipaddr", parms);
+                // The ReadCommunity column is the one GetReadCommunityString reads.
+                SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "UPDATE NetworkDevices SET ReadCommunity = @commstr WHERE IPAddress = @ipaddr", parms);
             }
         }
 
@@ -522,9 +521,8 @@ namespace WelmeRen
                 parms[0] = new SqlParameter("@ipaddr", ipAddress);
                 parms[1] = new SqlParameter("@commstr", community);
                 
-                // Writes WriteCommunityString, while GetWriteCommunityString reads the
-                // WriteCommunity column.
-                SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "UPDATE NetworkDevices SET WriteCommunityString = @commstr WHERE IPAddress = @ipaddr", parms);
+                // The WriteCommunity column is the one GetWriteCommunityString reads.
+                SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "UPDATE NetworkDevices SET WriteCommunity = @commstr WHERE IPAddress = @ipaddr", parms);
             }
         }
 
@@ -1668,9 +1666,10 @@ namespace WelmeRen
             }
             catch (Exception e)
             {
-                // Every exception, database failures included, is logged at Information level and
-                // swallowed. Callers cannot tell that the update failed.
-                Notify.writeEntryToLog("Exception in SetStateByQueueName for the queue name of " + queueName + "\r\n" + e, System.Diagnostics.EventLogEntryType.Information);
+                // Every exception, database failures included, is logged and rethrown, so callers
+                // know that the update failed.
+                Notify.writeEntryToLog("Exception in SetStateByQueueName for the queue name of " + queueName + "\r\n" + e, System.Diagnostics.EventLogEntryType.Error);
+                throw;
             }
         }
 
@@ -2032,8 +2031,7 @@ namespace WelmeRen
             if (!m_bConstructed)
                 throw new InvalidOperationException("Object not constructed");
 
-            // Any failure, including a connection error, yields null. Callers cannot tell that
-            // apart from an unknown queue name.
+            // An unknown queue name or a NULL address yields null; a database error is thrown.
             try
             {
                 GC.Collect();
@@ -2046,7 +2044,7 @@ namespace WelmeRen
                     ret = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT IPAddress FROM NetworkDevices WHERE QueueName = @qName", parms);
                 }
             }
-            catch
+            catch (InvalidCastException)
             {}
             return ret;
         }
@@ -2465,25 +2463,25 @@ namespace WelmeRen
             // A null uniqueIdentifier throws here, before anything is written. The decoded text is
             // compared to hostName further on.
             string serialOrUniqueId = System.Text.Encoding.ASCII.GetString(uniqueIdentifier);
-            // Nulls become empty strings so the inserted columns never hold NULL. The null checks
-            // later in the method then see empty strings instead.
-            if (ssRefVersion == null)
-                ssRefVersion = string.Empty;
-            if (siteName == null)
-                siteName = string.Empty;
-            if (ipAddress == null)
-                ipAddress = string.Empty;
-            if (sspb == null)
-                sspb = string.Empty;
-            if (firmwareVersion == null)
-                firmwareVersion = string.Empty;
-            if (minimumServerVersion == null)
-                minimumServerVersion = string.Empty;
 
             // Here we need to insert the record if this queueName is unknown.  If it is known, update the
             // existing record and send the new information to the Device when needed.
             if (dbcount == 0) // This is a new device, so create a record for it.
             {
+                // Nulls become empty strings so the inserted columns never hold NULL. A known
+                // device's values stay null, and the setters below then keep what is stored.
+                if (ssRefVersion == null)
+                    ssRefVersion = string.Empty;
+                if (siteName == null)
+                    siteName = string.Empty;
+                if (ipAddress == null)
+                    ipAddress = string.Empty;
+                if (sspb == null)
+                    sspb = string.Empty;
+                if (firmwareVersion == null)
+                    firmwareVersion = string.Empty;
+                if (minimumServerVersion == null)
+                    minimumServerVersion = string.Empty;
                 // New devices default to the root LAN (ID 1) when no site name is given.
                 int lanid = 1;
                 if (null != siteName && string.Empty != siteName.Trim())
@@ -2707,8 +2705,8 @@ namespace WelmeRen
                                 SetNameByQueueName(queueName, hostName);
                             }
                         }
-                        // These setters ignore null, but the values were turned into empty strings
-                        // above, so empty strings are written instead.
+                        // These setters ignore null, so a value the device did not report keeps
+                        // the stored one.
                         SetSsRefVersionByQueueName(queueName, ssRefVersion);
                         SetSspbByQueueName(queueName, sspb);
                         SetMinimumServerVersionByQueueName(queueName, minimumServerVersion);
@@ -2752,7 +2750,7 @@ namespace WelmeRen
 
                     try // to update the rest of the system
                     {
-                        int deviceType = 0;
+                        int deviceType = GetDeviceTypeByQueueName(queueName);
                         using (Lan lan = new Lan())
                         {
                             int lanId = GetLanIdByQueueName(queueName);
@@ -3230,15 +3228,9 @@ namespace WelmeRen
                     int firstPeriod = ssRefVersion.IndexOf('.', 0);
                     int secondPeriod = ssRefVersion.IndexOf('.', firstPeriod + 1);
                     string verString = ssRefVersion.Substring(0, secondPeriod);
-                    CultureInfo ci = CultureInfo.InstalledUICulture;
-                    NumberFormatInfo nf = (NumberFormatInfo)ci.NumberFormat.Clone();
-                    // The decimal separator is forced to "." so that "3.4" parses the same under
-                    // any installed culture.
-                    nf.NumberDecimalSeparator = ".";
-                    // The version is compared as a double, so "3.10" parses as 3.1 and ranks below
-                    // 3.4.
-                    double version = Convert.ToDouble(verString, nf);
-                    if (version >= 3.4)
+                    // Compared part by part, so "3.10" ranks above 3.4.
+                    Version version = new Version(verString);
+                    if (version >= new Version(3, 4))
                     {
                         ret = true;
                     }

@@ -26,6 +26,8 @@ namespace WelmeRen.Tests
 				Assert.Equal(other, lan.GetParentLanID(site));
 				Assert.Equal(new int[] { site }, lans.GetSubLans(other));
 				Assert.Contains("event: FolderMoved(" + site + ", 1, " + other + ")", server.Events);
+				Assert.Throws<InvalidOperationException>(() => lans.MoveLan(other, site));
+				Assert.Equal(1, lan.GetParentLanID(other));
 
 				lan.AddDevice(site, "10.0.0.5");
 				lans.DeleteLan(other);

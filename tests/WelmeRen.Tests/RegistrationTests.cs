@@ -27,17 +27,20 @@ namespace WelmeRen.Tests
 				Assert.Contains("event: DeviceAdded(ss_client, SS_ClientCORE01, Terminal, CK, CK31, Ready, ", server.Events);
 
 				device.CommitDeviceStatusByConcatenatedQueueName2("SS_ClientCORE01", "Terminal", "CK", "CK31", new byte[] { 0x55, 0x49, 0x44 }, null, 4, "Busy",
-					new DateTime(2026, 12, 1, 11, 0, 0), Store.HandheldAsset, 9, "ck31", "1.0", "Dock", "10.0.0.7", null, "2.1", "1.0", "SS_Client", "CORE01", null);
+					new DateTime(2026, 12, 1, 11, 0, 0), Store.HandheldAsset, 9, "ck31", "3.10.2", "Dock", "10.0.0.7", null, "2.1", "1.0", "SS_Client", "CORE01", null);
 				Assert.Equal(4, device.GetStateByQueueName("SS_ClientCORE01"));
 				Assert.Equal("2.1", device.GetFirmwareVersionByQueueName("SS_ClientCORE01"));
 				Assert.Contains("event: StateChanged(SS_ClientCORE01, 4, Busy, 0, ", server.Events);
 				Assert.Contains("event: FolderStateChanged(" + dock + ", 4)", server.Events);
 
-				// A component that reports its unique id as its host name is sent the name it has.
+				// A component that reports its unique id as its host name is sent the name it has,
+				// in the Identity group from version 3.4 on; what it does not report is kept.
 				device.CommitDeviceStatusByConcatenatedQueueName2("SS_ClientCORE01", "Terminal", "CK", "CK31", new byte[] { 0x55, 0x49, 0x44 }, null, 3, "Ready",
-					new DateTime(2026, 12, 1, 11, 5, 0), Store.HandheldAsset, 9, "UID", "1.0", "Dock", "10.0.0.7", null, "2.1", "1.0", "SS_Client", "CORE01", null);
+					new DateTime(2026, 12, 1, 11, 5, 0), Store.HandheldAsset, 9, "UID", null, "Dock", null, null, null, null, "SS_Client", "CORE01", null);
 				Assert.Equal("ck31", device.GetNameByQueueName("SS_ClientCORE01"));
-				Assert.Contains("ck31</Field></Subsystem>, SS_ClientCORE01, Set)", server.Events);
+				Assert.Contains("<Group Name=\"Identity\"><Field Name=\"Hostname\">ck31</Field></Group></Subsystem>, SS_ClientCORE01, Set)", server.Events);
+				Assert.Equal("10.0.0.7", device.GetIpAddressByQueueName("SS_ClientCORE01"));
+				Assert.Equal("2.1", device.GetFirmwareVersionByQueueName("SS_ClientCORE01"));
 			}
 		}
 
