@@ -111,9 +111,8 @@ namespace WelmeRen
 			{
 				SqlParameter[] parms = new SqlParameter[1];
 				parms[0] = new SqlParameter("@email", email);
-				// ExecuteScalar returns null for an unknown address, so the cast throws
-				// NullReferenceException instead of returning false.
-				nState = Convert.ToInt32((bool)SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT NotificationEnabled FROM EmailNotifications WHERE EmailAddress = @email" , parms));
+				// ExecuteScalar returns null for an unknown address, which reads as disabled.
+				nState = Convert.ToInt32((bool)(SqlHelper.ExecuteScalar(conn, CommandType.Text, "SELECT NotificationEnabled FROM EmailNotifications WHERE EmailAddress = @email" , parms) ?? false));
 			}
 			// Any value other than Disabled (0) reads as enabled.
 			return nState == (int)NotificationStatus.Disabled ? false : true;

@@ -141,11 +141,10 @@ namespace WelmeRen
 
 			// Determine name of file to save log ONLY
 			string sFileName = "MonitorLog";
-			// The parts are not zero-padded, so month 1 day 12 and month 11 day 2 both give "112".
-			// Two archives in the same second produce the same name, and the second overwrites the
+			// The parts are zero-padded, so two different times never give the same name. Two
+			// archives in the same second produce the same name, and the second overwrites the
 			// first.
-			sFileName += "_" + dtArchive.Month + dtArchive.Day + dtArchive.Year + dtArchive.Hour
-				+ dtArchive.Minute + dtArchive.Second ;
+			sFileName += "_" + dtArchive.ToString("MMddyyyyHHmmss", CultureInfo.InvariantCulture) ;
 			sFileName += ".xml" ;
 
 			// Determine the file path from the server root path in the registry
@@ -158,6 +157,7 @@ namespace WelmeRen
 			// Verify path
 			if (!Directory.Exists((String)(regkey.GetValue(m_sRegistryValue) + @"\logs")))
 				Directory.CreateDirectory(regkey.GetValue(m_sRegistryValue) + @"\logs") ;
+			regkey.Close();
 
 			// Open our stream
 			StreamWriter sw = new StreamWriter(sFileName) ;
@@ -167,10 +167,14 @@ namespace WelmeRen
 			try
 			{
 				// The file is written and closed before the delete, so entries are on disk before
-				// they leave the table. If writing fails, the table is left intact.
+				// they leave the table. If writing fails, the table is left intact. The rows read
+				// are the rows deleted: the serializable transaction keeps an entry written
+				// meanwhile out until the delete is committed.
 				try 
 				{
-					DataSet ds= SqlHelper.ExecuteDataset(conn, CommandType.Text,
+					conn.Open();
+					SqlTransaction tran = conn.BeginTransaction(IsolationLevel.Serializable);
+					DataSet ds= SqlHelper.ExecuteDataset(tran, CommandType.Text,
 						"SELECT * FROM MonitorLog");
 					ds.DataSetName="MonitorLog";
 					ds.Tables[0].TableName="Log";
@@ -186,13 +190,14 @@ namespace WelmeRen
 					ds = null;
 				
 					// Erase table
-					SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "Delete from MonitorLog") ;
+					SqlHelper.ExecuteNonQuery(tran, CommandType.Text, "Delete from MonitorLog") ;
 
 					// Update LastArchive property
 					SqlParameter parameterIn = new SqlParameter("@dt", dtArchive);
 					// No WHERE clause, so every GlobalSettings row gets the same archive time. The
 					// settings properties below likewise assume a single row.
-					SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "UPDATE GlobalSettings SET MonitorLastArchive = @dt", parameterIn);
+					SqlHelper.ExecuteNonQuery(tran, CommandType.Text, "UPDATE GlobalSettings SET MonitorLastArchive = @dt", parameterIn);
+					tran.Commit();
 				}
 				catch (SqlException sqlex)
 				{
@@ -207,6 +212,7 @@ namespace WelmeRen
 			}
 			finally 
 			{
+				sw.Close();
 				if (conn != null)
 					conn.Dispose();
 			}

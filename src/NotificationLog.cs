@@ -98,10 +98,8 @@ namespace WelmeRen
 				}
 				DateTime dtNow = DateTime.Now;
 				string path = "NotificationLog";
-				// Parts are joined without padding or separators, so 1/12 10:05:03 and 11/2
-				// 10:05:03 both give "112..." and can name the same file, which the StreamWriter
-				// then overwrites.
-				path += "_" + dtNow.Month + dtNow.Day + dtNow.Year + dtNow.Hour + dtNow.Minute + dtNow.Second;
+				// Each part is zero-padded, so two different times never give the same name.
+				path += "_" + dtNow.ToString("MMddyyyyHHmmss", CultureInfo.InvariantCulture);
 				path += ".xml";
 				
 				RegistryKey registryKey = Registry.LocalMachine;
@@ -110,29 +108,36 @@ namespace WelmeRen
 				// value yields a path starting with "\logs\".
 				path = regKey.GetValue(m_sRegistryValue) + "\\logs\\" + path;
 
-				DataSet ds = SqlHelper.ExecuteDataset(conn,CommandType.Text,"SELECT * FROM EmailNotificationLog");
+				// The rows read are the rows deleted: the serializable transaction keeps an entry
+				// logged meanwhile out until the delete is committed.
+				conn.Open();
+				SqlTransaction tran = conn.BeginTransaction(IsolationLevel.Serializable);
+				DataSet ds = SqlHelper.ExecuteDataset(tran,CommandType.Text,"SELECT * FROM EmailNotificationLog");
 				ds.DataSetName = "NotificationLog";
 				ds.Tables[0].TableName = "Log";
 				
 				if (!Directory.Exists(regKey.GetValue(m_sRegistryValue)+"\\logs"))
 					Directory.CreateDirectory(regKey.GetValue(m_sRegistryValue)+"\\logs\\");
+				regKey.Close();
 
-				StreamWriter sw = new StreamWriter(path);
-				ds.WriteXml(sw, XmlWriteMode.WriteSchema);
-				sw.Close();
+				using (StreamWriter sw = new StreamWriter(path))
+				{
+					ds.WriteXml(sw, XmlWriteMode.WriteSchema);
+				}
 
 				// Rows are cleared only in the DataSet; the table itself is emptied by the DELETE
 				// below.
 				ds.Clear();
 				ds = null;
 
-				SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "Delete from EmailNotificationLog");
+				SqlHelper.ExecuteNonQuery(tran, CommandType.Text, "Delete from EmailNotificationLog");
 
 				SqlParameter[] parms = new SqlParameter[1];
 				// The same dtNow names the file, is stored as NotificationLastArchive and is sent
 				// to listeners, so all three match.
 				parms[0] = new SqlParameter("@dt", dtNow);
-                SqlHelper.ExecuteNonQuery(conn, CommandType.Text, "UPDATE GlobalSettings SET NotificationLastArchive = @dt", parms);
+                SqlHelper.ExecuteNonQuery(tran, CommandType.Text, "UPDATE GlobalSettings SET NotificationLastArchive = @dt", parms);
+				tran.Commit();
 
 				using(Notify notify = new Notify())
 				{

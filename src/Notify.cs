@@ -24,6 +24,11 @@ namespace WelmeRen
 		/// </summary>
 		private static EventLog eventLog;
 
+		/// <summary>
+		/// Held while the shared log is created, so that concurrent first calls create it once.
+		/// </summary>
+		private static readonly object eventLogLock = new object();
+
 		public Notify()
 		{
 			// Default constructor
@@ -32,17 +37,17 @@ namespace WelmeRen
 		public void OnBlueLightChange(int oldbluelight)
 		{
 			int state;
-			// The indicator state is read from the current configuration, not taken from the
-			// argument. LanEnumeration is disposed before the event is raised, so no configuration
-			// handle stays open while the sink runs.
-			using (LanEnumeration configInfo = new LanEnumeration())
-			{
-				state = configInfo.BlueLightStatus;
-			}
-
 			CServerEventsClass cEvents = null;
 			try
 			{
+				// The indicator state is read from the current configuration, not taken from the
+				// argument. LanEnumeration is disposed before the event is raised, so no configuration
+				// handle stays open while the sink runs.
+				using (LanEnumeration configInfo = new LanEnumeration())
+				{
+					state = configInfo.BlueLightStatus;
+				}
+
 				// Every notification creates its own sink instance and releases it in the finally
 				// block. No COM reference is kept between calls.
 				cEvents = new CServerEventsClass();
@@ -57,7 +62,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
       
 		}
@@ -97,7 +102,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -116,7 +121,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -135,7 +140,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 		
@@ -154,7 +159,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -173,7 +178,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -192,7 +197,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -211,7 +216,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -230,7 +235,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -249,7 +254,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -268,7 +273,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -287,7 +292,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -307,7 +312,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -326,7 +331,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -344,7 +349,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -362,7 +367,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -380,7 +385,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -398,7 +403,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -417,7 +422,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -436,7 +441,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -455,7 +460,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 		
@@ -474,7 +479,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -485,25 +490,28 @@ namespace WelmeRen
 				// Checking for the source and creating it can fail when the account lacks the
 				// needed rights. Any such failure lands in the catch at the end and goes to the
 				// console, so logging never throws to the caller.
-				if (eventLog == null)
+				lock (eventLogLock)
 				{
-					string sSource = "SSB COM+ Server";
-					string sLog = "SmartSystems (Intermec)";
-					if (!EventLog.SourceExists(sSource, Environment.MachineName))
+					if (eventLog == null)
 					{
-						EventSourceCreationData data = new EventSourceCreationData(sSource, sLog);
-						EventLog.CreateEventSource(data);
-					} 			
-				
-					// This binds to the named log on the local machine under the source that was
-					// ensured just above. The source must exist before WriteEntry can attribute
-					// entries to it.
-					eventLog = new EventLog(sLog, Environment.MachineName, sSource);
-					// The log is capped at 1024 KB. With OverwriteAsNeeded, the oldest entries are
-					// overwritten once the cap is reached, and the retention argument of 0 has no
-					// effect under that policy.
-					eventLog.MaximumKilobytes = 1024; 
-					eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);	
+						string sSource = "SSB COM+ Server";
+						string sLog = "SmartSystems (Intermec)";
+						if (!EventLog.SourceExists(sSource, Environment.MachineName))
+						{
+							EventSourceCreationData data = new EventSourceCreationData(sSource, sLog);
+							EventLog.CreateEventSource(data);
+						} 			
+					
+						// This binds to the named log on the local machine under the source that was
+						// ensured just above. The source must exist before WriteEntry can attribute
+						// entries to it.
+						eventLog = new EventLog(sLog, Environment.MachineName, sSource);
+						// The log is capped at 1024 KB. With OverwriteAsNeeded, the oldest entries are
+						// overwritten once the cap is reached, and the retention argument of 0 has no
+						// effect under that policy.
+						eventLog.MaximumKilobytes = 1024; 
+						eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);	
+					}
 				}
 
 				// The event log is written first, so a failure with the text file below cannot
@@ -516,13 +524,13 @@ namespace WelmeRen
 				// created here, so deleting the file turns this output off.
 				if (fi.Exists)
 				{
-					StreamWriter sw = new StreamWriter(path, true);
 					// Each entry is one line of the form "local time, entry type, message",
 					// followed by a blank line as a separator.
-					sw.WriteLine(DateTime.Now.ToString() + ", " + type + ", " + message);
-					sw.WriteLine();
-					sw.Flush();
-					sw.Close();
+					using (StreamWriter sw = new StreamWriter(path, true))
+					{
+						sw.WriteLine(DateTime.Now.ToString() + ", " + type + ", " + message);
+						sw.WriteLine();
+					}
 				}
 			}
 			catch (Exception e)
@@ -571,7 +579,7 @@ namespace WelmeRen
 			}
 			finally
 			{
-				if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+				if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 			}
 		}
 
@@ -593,7 +601,7 @@ namespace WelmeRen
 				// throws, cEvents is still null.
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -616,7 +624,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -639,7 +647,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -660,7 +668,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -681,7 +689,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -702,7 +710,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -723,7 +731,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -744,7 +752,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -765,7 +773,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -785,7 +793,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -806,7 +814,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -827,7 +835,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}
@@ -850,7 +858,7 @@ namespace WelmeRen
 			{
 				if (cEvents != null)
 				{
-					if (System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
+					if (cEvents != null && System.Runtime.InteropServices.Marshal.IsComObject(cEvents)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cEvents);
 				}
 			}
 		}

@@ -201,16 +201,23 @@ namespace WelmeRen
 				// With no Profile set, nothing is sent and nothing is logged.
 				if(this.Profile != null && this.Profile != "")
 				{
-					SmtpClient smtpm = new SmtpClient(this.Profile);	// new ctor
-					smtpm.Send(mailMessage);
+					using (SmtpClient smtpm = new SmtpClient(this.Profile))	// new ctor
+					{
+						smtpm.Send(mailMessage);
+					}
 				}
 			}
 			catch(Exception e)
 			{
-				// SMTP failures are written to the event log and not rethrown, so the caller
-				// cannot tell whether the mail was sent.
+				// SMTP failures are written to the event log and rethrown, so the caller knows the
+				// mail was not sent.
 				Notify.writeEntryToLog("Exception in SendEmail: " + e + "\n" + e.StackTrace,
 					System.Diagnostics.EventLogEntryType.Error);
+				throw;
+			}
+			finally
+			{
+				mailMessage.Dispose();
 			}
 		}
 	}

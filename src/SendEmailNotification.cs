@@ -111,23 +111,22 @@ namespace WelmeRen
 			SendEmail email = new SendEmail();
 			string strEvent="";
 
-			// This return happens outside the try block, so the finally never runs and gc and
-			// email are not disposed on this path or the empty SMTPServer path.
-			if(!gc.EmailNotificationEnabled)
-			{
-				return;
-			}
-
-			// An empty SMTPServer is logged as an error here but only as a warning in
-			// SendEmailMessage.
-			if(gc.SMTPServer.Length == 0)
-			{
-				Notify.writeEntryToLog("In SendNotification: The Profile name is empty.", EventLogEntryType.Error);
-				return;
-			}
-
 			try
 			{
+				// These returns run the finally too, so gc and email are disposed on every path.
+				if(!gc.EmailNotificationEnabled)
+				{
+					return;
+				}
+
+				// An empty SMTPServer is logged as an error here but only as a warning in
+				// SendEmailMessage.
+				if(gc.SMTPServer.Length == 0)
+				{
+					Notify.writeEntryToLog("In SendNotification: The Profile name is empty.", EventLogEntryType.Error);
+					return;
+				}
+
 				string[] Recipients = GetEmailAddresses();
 
 				// GetEmailAddresses returns null when the notification XML fails to load or parse,
@@ -297,19 +296,19 @@ namespace WelmeRen
 			GlobalConfiguration gc = new GlobalConfiguration();
 			SendEmail email = new SendEmail();
 
-			if(!gc.EmailNotificationEnabled)
-			{
-				return;
-			}
-
-			if(gc.SMTPServer.Length == 0)
-			{
-				Notify.writeEntryToLog("In SendEmailMessage: The Profile name is empty.", EventLogEntryType.Warning);
-				return;
-			}
-
 			try
 			{
+				if(!gc.EmailNotificationEnabled)
+				{
+					return;
+				}
+
+				if(gc.SMTPServer.Length == 0)
+				{
+					Notify.writeEntryToLog("In SendEmailMessage: The Profile name is empty.", EventLogEntryType.Warning);
+					return;
+				}
+
 				string[] Recipients = GetEmailAddresses();
 
 				if(Recipients == null || Recipients.GetLength(0) == 0)

@@ -36,7 +36,7 @@ namespace System.Data.SqlClient
 			get { return m_Connection != null && m_Connection.State == ConnectionState.Open; }
 		}
 
-		internal void Open()
+		public void Open()
 		{
 			Match database = Regex.Match(m_sConnectString, @"(?:^|;)\s*(?:Database|Initial Catalog)\s*=\s*([^;]+)", RegexOptions.IgnoreCase);
 			string folder = Environment.GetEnvironmentVariable("SQLSERVER_DATABASES");
@@ -70,6 +70,15 @@ namespace System.Data.SqlClient
 		public SqlTransaction BeginTransaction()
 		{
 			return new SqlTransaction(this, m_Connection.BeginTransaction());
+		}
+
+		/// <summary>
+		/// Serializable begins SQLite's IMMEDIATE transaction, which keeps other writers out until
+		/// it ends, as SQL Server's range locks do.
+		/// </summary>
+		public SqlTransaction BeginTransaction(IsolationLevel isolationLevel)
+		{
+			return new SqlTransaction(this, m_Connection.BeginTransaction(isolationLevel));
 		}
 
 		/// <summary>

@@ -92,25 +92,32 @@ namespace Microsoft.ApplicationBlocks.Data
 
 		public static DataSet ExecuteDataset(SqlConnection connection, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
 		{
-			return (DataSet)Execute(connection, null, false, commandType, commandText, commandParameters, delegate(SqliteCommand command)
+			return (DataSet)Execute(connection, null, false, commandType, commandText, commandParameters, Fill);
+		}
+
+		public static DataSet ExecuteDataset(SqlTransaction transaction, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
+		{
+			return (DataSet)Execute(transaction.Connection, transaction, true, commandType, commandText, commandParameters, Fill);
+		}
+
+		private static object Fill(SqliteCommand command)
+		{
+			DataSet dataSet = new DataSet();
+			DataTable table = dataSet.Tables.Add("Table");
+			using (SqlDataReader reader = new SqlDataReader(command.ExecuteReader(), null))
 			{
-				DataSet dataSet = new DataSet();
-				DataTable table = dataSet.Tables.Add("Table");
-				using (SqlDataReader reader = new SqlDataReader(command.ExecuteReader(), null))
+				for (int i = 0; i < reader.FieldCount; i++)
 				{
-					for (int i = 0; i < reader.FieldCount; i++)
-					{
-						table.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
-					}
-					object[] values = new object[reader.FieldCount];
-					while (reader.Read())
-					{
-						reader.GetValues(values);
-						table.Rows.Add(values);
-					}
+					table.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
 				}
-				return dataSet;
-			});
+				object[] values = new object[reader.FieldCount];
+				while (reader.Read())
+				{
+					reader.GetValues(values);
+					table.Rows.Add(values);
+				}
+			}
+			return dataSet;
 		}
 
 		public static DataSet ExecuteDataset(string connectionString, CommandType commandType, string commandText, params SqlParameter[] commandParameters)

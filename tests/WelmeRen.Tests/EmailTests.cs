@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace WelmeRen.Tests
@@ -102,6 +104,35 @@ namespace WelmeRen.Tests
 				string[] archives = Directory.GetFiles(Path.Combine(server.Folder, "logs"), "NotificationLog_*.xml");
 				Assert.Single(archives);
 				Assert.Contains("<Subject>New Component Discovered</Subject>", File.ReadAllText(archives[0]));
+				// The file is named from the archive time, each part in two digits (four for the year).
+				Assert.Equal("NotificationLog_" + log.LastArchiveDate.ToString("MMddyyyyHHmmss") + ".xml", Path.GetFileName(archives[0]));
+			}
+		}
+
+		[Fact]
+		public void AnEntryLoggedWhileTheLogIsArchivedIsArchivedOrKept()
+		{
+			using (Server server = new Server())
+			using (NotificationLog log = new NotificationLog())
+			{
+				server.Sql("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 5000) "
+					+ "INSERT INTO EmailNotificationLog SELECT 'before', '', '' FROM n");
+				int logged = 0;
+				ManualResetEvent archived = new ManualResetEvent(false);
+				Thread writer = new Thread(delegate()
+				{
+					while (!archived.WaitOne(0))
+					{
+						server.Sql("INSERT INTO EmailNotificationLog VALUES ('during', '', '')");
+						logged++;
+					}
+				});
+				writer.Start();
+				log.Archive();
+				archived.Set();
+				writer.Join();
+				string archive = File.ReadAllText(Directory.GetFiles(Path.Combine(server.Folder, "logs"), "NotificationLog_*.xml")[0]);
+				Assert.Equal(5000 + logged, Regex.Matches(archive, "<Log>").Count + log.Count);
 			}
 		}
 	}

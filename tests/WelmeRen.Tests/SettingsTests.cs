@@ -99,6 +99,7 @@ namespace WelmeRen.Tests
 				Assert.Single(archives);
 				Assert.Contains("<Reason>Low battery</Reason>", File.ReadAllText(archives[0]));
 				Assert.True(monitorLog.LastArchiveDate > DateTime.Now.AddMinutes(-1));
+				Assert.Equal("MonitorLog_" + monitorLog.LastArchiveDate.ToString("MMddyyyyHHmmss") + ".xml", Path.GetFileName(archives[0]));
 				Assert.Contains("event: MonitorLogEntriesChanged(", server.Events);
 			}
 		}
