@@ -777,14 +777,13 @@ namespace WelmeRen
 							// A missing SupportedComponents element makes this loop throw. The
 							// directory's catch logs it, and the DragItems row already inserted
 							// stays.
-							foreach(System.Xml.XmlNode upgradeableComponent in supComponents)
+							foreach(System.Xml.XmlNode upgradeableComponent in supComponents.SelectNodes("*"))
 							{
-								// A missing Type, Family or Model attribute throws here and
-								// abandons the rest of this package, including the notifications
-								// below.
-								string type = upgradeableComponent.Attributes["Type"].Value;
-								string family = upgradeableComponent.Attributes["Family"].Value;
-								string model = upgradeableComponent.Attributes["Model"].Value;
+								// A missing Type, Family or Model attribute reads as null, and the
+								// check below passes over that component; comments are not read.
+								string type = upgradeableComponent.Attributes["Type"]?.Value;
+								string family = upgradeableComponent.Attributes["Family"]?.Value;
+								string model = upgradeableComponent.Attributes["Model"]?.Value;
 
 								string dropTool = null;
 								string messageName = null;
@@ -822,9 +821,8 @@ namespace WelmeRen
 								}
 
 
-								// type, family and model cannot be null at this point, since a
-								// missing attribute already threw. In practice this check rejects
-								// entries lacking DropToolIQId or MessageName.
+								// Entries lacking an attribute, DropToolIQId or MessageName are
+								// rejected here.
 								if(type != null && family != null && model != null && dropTool != null && messageName != null)
 								{
 									retVal += "Successful supported device read. Type: " + type + "\nfamily: " + family + "\nmodel: " + 
