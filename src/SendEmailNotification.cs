@@ -111,22 +111,27 @@ namespace WelmeRen
 			SendEmail email = new SendEmail();
 			string strEvent="";
 
+			// These returns come before the try block, so gc and email are disposed here, as the
+			// finally does on the other paths.
+			if(!gc.EmailNotificationEnabled)
+			{
+				email.Dispose();
+				gc.Dispose();
+				return;
+			}
+
+			// An empty SMTPServer is logged as an error here but only as a warning in
+			// SendEmailMessage.
+			if(gc.SMTPServer.Length == 0)
+			{
+				Notify.writeEntryToLog("In SendNotification: The Profile name is empty.", EventLogEntryType.Error);
+				email.Dispose();
+				gc.Dispose();
+				return;
+			}
+
 			try
 			{
-				// These returns run the finally too, so gc and email are disposed on every path.
-				if(!gc.EmailNotificationEnabled)
-				{
-					return;
-				}
-
-				// An empty SMTPServer is logged as an error here but only as a warning in
-				// SendEmailMessage.
-				if(gc.SMTPServer.Length == 0)
-				{
-					Notify.writeEntryToLog("In SendNotification: The Profile name is empty.", EventLogEntryType.Error);
-					return;
-				}
-
 				string[] Recipients = GetEmailAddresses();
 
 				// GetEmailAddresses returns null when the notification XML fails to load or parse,
@@ -296,19 +301,23 @@ namespace WelmeRen
 			GlobalConfiguration gc = new GlobalConfiguration();
 			SendEmail email = new SendEmail();
 
+			if(!gc.EmailNotificationEnabled)
+			{
+				email.Dispose();
+				gc.Dispose();
+				return;
+			}
+
+			if(gc.SMTPServer.Length == 0)
+			{
+				Notify.writeEntryToLog("In SendEmailMessage: The Profile name is empty.", EventLogEntryType.Warning);
+				email.Dispose();
+				gc.Dispose();
+				return;
+			}
+
 			try
 			{
-				if(!gc.EmailNotificationEnabled)
-				{
-					return;
-				}
-
-				if(gc.SMTPServer.Length == 0)
-				{
-					Notify.writeEntryToLog("In SendEmailMessage: The Profile name is empty.", EventLogEntryType.Warning);
-					return;
-				}
-
 				string[] Recipients = GetEmailAddresses();
 
 				if(Recipients == null || Recipients.GetLength(0) == 0)
