@@ -407,13 +407,13 @@ namespace WelmeRen
                                     string tempFile = Path.GetTempFileName();
                                     XmlDocument backupMsgDoc = new XmlDocument();
                                     backupMsgDoc.LoadXml(unExpandedXml);
-                                    FileInfo debugInfo = new FileInfo(tempFile);
+                                    FileInfo tempFileInfo = new FileInfo(tempFile);
                                     // FileShare.ReadWrite lets the launched tool open the temp
                                     // file. Closing the XmlTextWriter also closes the underlying
                                     // StreamWriter and FileStream.
-                                    FileStream writeStream = debugInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-                                    StreamWriter smweamWriter = new StreamWriter(writeStream);
-                                    XmlTextWriter myXmlTextWriter = new XmlTextWriter(smweamWriter);
+                                    FileStream writeStream = tempFileInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                                    StreamWriter streamWriter = new StreamWriter(writeStream);
+                                    XmlTextWriter myXmlTextWriter = new XmlTextWriter(streamWriter);
                                     myXmlTextWriter.Formatting = Formatting.Indented;
                                     myXmlTextWriter.Indentation = 4;
                                     backupMsgDoc.Save(myXmlTextWriter);
@@ -712,7 +712,7 @@ namespace WelmeRen
 				// "C:\Store\" gives "C:\Store\Software".
 				string dataPath = rootPath + "Software";
 
-				List<string> DragItems = new List<string>();
+				List<string> dragItemNames = new List<string>();
 
 				String[] directories = Directory.GetDirectories(dataPath);
 				foreach(String aDirectory in directories)
@@ -877,7 +877,7 @@ namespace WelmeRen
                             }
 
                             //Last Action
-                            DragItems.Add(dataUpgradeName); // screwy code to get around not knowing the data upgrade name until late in the process
+                            dragItemNames.Add(dataUpgradeName); // screwy code to get around not knowing the data upgrade name until late in the process
 						}
 					} // To read the XML file
 					catch(Exception e)
@@ -890,7 +890,7 @@ namespace WelmeRen
                 {
                     // The complete list goes out last; it supersedes the empty list sent before
                     // the scan.
-                    notify.OnDragItemsUpdated(DragItems.ToArray());
+                    notify.OnDragItemsUpdated(dragItemNames.ToArray());
                 }
 
 				// The parse summary is logged only when at least one package was read.
@@ -2222,10 +2222,10 @@ namespace WelmeRen
                             XmlDocument backupMsgDoc = new XmlDocument();
                             backupMsgDoc.LoadXml(unExpandedXml);
 
-                            FileInfo debugInfo = new FileInfo(tempFile);
-                            FileStream writeStream = debugInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-                            StreamWriter smweamWriter = new StreamWriter(writeStream);
-                            XmlTextWriter myXmlTextWriter = new XmlTextWriter(smweamWriter);
+                            FileInfo tempFileInfo = new FileInfo(tempFile);
+                            FileStream writeStream = tempFileInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                            StreamWriter streamWriter = new StreamWriter(writeStream);
+                            XmlTextWriter myXmlTextWriter = new XmlTextWriter(streamWriter);
                             myXmlTextWriter.Formatting = Formatting.Indented;
                             myXmlTextWriter.Indentation = 4;
                             backupMsgDoc.Save(myXmlTextWriter);
@@ -2476,10 +2476,10 @@ namespace WelmeRen
                              XmlDocument backupMsgDoc = new XmlDocument();
                              backupMsgDoc.LoadXml(evenLaterUpgradeXmlString);
 
-                             FileInfo debugInfo = new FileInfo(tempFile);
-                             FileStream writeStream = debugInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-                             StreamWriter smweamWriter = new StreamWriter(writeStream);
-                             XmlTextWriter myXmlTextWriter = new XmlTextWriter(smweamWriter);
+                             FileInfo tempFileInfo = new FileInfo(tempFile);
+                             FileStream writeStream = tempFileInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                             StreamWriter streamWriter = new StreamWriter(writeStream);
+                             XmlTextWriter myXmlTextWriter = new XmlTextWriter(streamWriter);
                              myXmlTextWriter.Formatting = Formatting.Indented;
                              myXmlTextWriter.Indentation = 4;
                              backupMsgDoc.Save(myXmlTextWriter);
