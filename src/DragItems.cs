@@ -211,15 +211,15 @@ namespace WelmeRen
                     uniqueIdString = Encoding.ASCII.GetString(uniqueIdArray);
                 }
 
-                // Per the messages below, state 4 is busy and 5 is disconnected. Only these two
-                // states block the target; every other state, including -1, goes on.
-                if (state == 4 || state == 5)
+                // Only busy and disconnected block the target; every other state, including -1,
+                // goes on.
+                if (state == (int)State.Busy || state == (int)DeviceState.DISCONNECTED)
                 {
-                    if (state == 4)
+                    if (state == (int)State.Busy)
                     {
                         retVal = "Error: The target component is currently busy and cannot be upgraded.\nThe target component reports this reason:\n" + reason;
                     }
-                    else if (state == 5)
+                    else if (state == (int)DeviceState.DISCONNECTED)
                     {
                         retVal = "Error: The target component is currently disconnected and cannot be upgraded.\nThe target component last reported this reason:\n" + reason;
                     }
@@ -286,13 +286,13 @@ namespace WelmeRen
                         return retVal;
                     }
 
-                    // Only state 3 lets the request through. ExecuteDropOnFolder logs any other
+                    // Only On lets the request through. ExecuteDropOnFolder logs any other
                     // state as "not On".
-                    if(upgraderState != 3)
+                    if(upgraderState != (int)State.On)
                     {
-                        if(upgraderState == 4)
+                        if(upgraderState == (int)State.Busy)
                             retVal = "Error: The upgrade component is currently busy and unable to perform the requested upgrade.\nThe upgrade component reports this reason:\n" + upgraderReason;
-                        else if(upgraderState == 5)
+                        else if(upgraderState == (int)DeviceState.DISCONNECTED)
                             retVal = "Error: The upgrade component is currently disconnected and unable to perform the requested upgrade.\nThe upgrade component last reported this reason:\n" + upgraderReason;
                         else
                             retVal = "Error: The upgrade component is currently unable to perform the requested upgrade.\nThe upgrade component reports this reason:\n" + upgraderReason;
@@ -1907,7 +1907,7 @@ namespace WelmeRen
                             upgraderFamily = nd.GetUidFamilyByQueueName(upgraderConcatenatedQueueName);
                             upgraderModel = nd.GetUidModelByQueueName(upgraderConcatenatedQueueName);
                         }
-                        if (upgraderStateInt == 3)
+                        if (upgraderStateInt == (int)State.On)
                         {
                             foundUpgradeServerOn = true;
 
@@ -2112,7 +2112,7 @@ namespace WelmeRen
                     isSSService = nd.isComponentASmartSystemsService(targetQueueName);
                 }
 
-                if (!isSSService && state != 4 && state != 5)
+                if (!isSSService && state != (int)State.Busy && state != (int)DeviceState.DISCONNECTED)
                 {
                     string type = null;
                     string family = null;
