@@ -93,8 +93,8 @@ namespace WelmeRen
                 param[0] = new SqlParameter("@itemname", itemName);
                 // ExecuteScalar returns null when no row matches, so an unknown item name gives
                 // null here, not an empty string.
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                    "SELECT UidModel FROM DragItems WHERE Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                    "SELECT UidModel FROM DragItems WHERE Name = @itemname", param);
             }
 			return retVal;
 		}
@@ -117,8 +117,8 @@ namespace WelmeRen
             {
                 SqlParameter[] param = new SqlParameter[1];
                 param[0] = new SqlParameter("@itemname", itemName);
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                    "SELECT UidType FROM DragItems WHERE Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                    "SELECT UidType FROM DragItems WHERE Name = @itemname", param);
             }
 			return retVal;
 		}
@@ -141,8 +141,8 @@ namespace WelmeRen
             {
                 SqlParameter[] param = new SqlParameter[1];
                 param[0] = new SqlParameter("@itemname", itemName);
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                    "SELECT UidFamily FROM DragItems WHERE Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                    "SELECT UidFamily FROM DragItems WHERE Name = @itemname", param);
             }
 			return retVal;
 		}
@@ -165,8 +165,8 @@ namespace WelmeRen
             {
                 SqlParameter[] param = new SqlParameter[1];
                 param[0] = new SqlParameter("@itemname", itemName);
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                    "SELECT DefinitionString FROM DragItems WHERE Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                    "SELECT DefinitionString FROM DragItems WHERE Name = @itemname", param);
             }
 			return retVal;
 		}
@@ -574,8 +574,8 @@ namespace WelmeRen
             {
                 SqlParameter[] param = new SqlParameter[1];
                 param[0] = new SqlParameter("@itemname", itemName);
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                            "SELECT d.Description FROM DragItems d WHERE d.Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                            "SELECT d.Description FROM DragItems d WHERE d.Name = @itemname", param);
             }
             return retVal;
 		}
@@ -647,8 +647,8 @@ namespace WelmeRen
                                      "AND (UidFamily = @family OR UidFamily = '*') " +
                                      "AND (UidModel = @model OR UidModel = '*')";
                         // COUNT(*) always yields one int row, so the cast does not meet null here.
-                        int iResult = (int)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                            sql, param));
+                        int iResult = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                            sql, param);
                         // A single matching supported-component row, wildcard or exact, is enough
                         // to allow the drop.
                         if (iResult > 0)
@@ -919,8 +919,8 @@ namespace WelmeRen
             {
                 SqlParameter[] param = new SqlParameter[1];
                 param[0] = new SqlParameter("@itemname", itemName);
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                    "SELECT d.Path FROM DragItems d WHERE d.Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                    "SELECT d.Path FROM DragItems d WHERE d.Name = @itemname", param);
             }
 			return retVal;
 		}
@@ -937,8 +937,8 @@ namespace WelmeRen
             {
                 SqlParameter[] param = new SqlParameter[1];
                 param[0] = new SqlParameter("@itemname", itemName);
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                    "SELECT d.Version FROM DragItems d WHERE d.Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                    "SELECT d.Version FROM DragItems d WHERE d.Name = @itemname", param);
             }
 			return retVal;
 		}
@@ -955,8 +955,8 @@ namespace WelmeRen
             {
                 SqlParameter[] param = new SqlParameter[1];
                 param[0] = new SqlParameter("@itemname", itemName);
-                retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                    "SELECT d.IconPath FROM DragItems d WHERE d.Name = @itemname", param)));
+                retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                    "SELECT d.IconPath FROM DragItems d WHERE d.Name = @itemname", param);
             }
 			return retVal;
 		}
@@ -997,8 +997,8 @@ namespace WelmeRen
                                  "AND (UidType = @type OR UidType = '*') " +
                                  "AND (UidFamily = @family OR UidFamily = '*') " +
                                  "AND (UidModel = @model OR UidModel = '*')";
-                    retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                        sql, param)));
+                    retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                        sql, param);
                 }
             }
             catch (Exception e)
@@ -1043,7 +1043,7 @@ namespace WelmeRen
                                  "AND (UidType = @type OR UidType = '*') " +
                                  "AND (UidFamily = @family OR UidFamily = '*') " +
                                  "AND (UidModel = @model OR UidModel = '*')";
-                    retVal = ((string)(SqlHelper.ExecuteScalar(conn, CommandType.Text, sql, param)));
+                    retVal = (string)SqlHelper.ExecuteScalar(conn, CommandType.Text, sql, param);
                 }
             }
             catch (Exception e)
@@ -1751,8 +1751,8 @@ namespace WelmeRen
                                  "AND (UidType = @type OR UidType = '*') " +
                                  "AND (UidFamily = @family OR UidFamily = '*') " +
                                  "AND (UidModel = @model OR UidModel = '*')";
-                    int iResult = (int)(SqlHelper.ExecuteScalar(conn, CommandType.Text,
-                        sql, param));
+                    int iResult = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+                        sql, param);
                     if (iResult > 0)
                     {
                         return true;
@@ -1813,7 +1813,7 @@ namespace WelmeRen
                         Notify.writeEntryToLog("There is only one component in the folder to be upgraded.  This will be treated as a drop on a single component.", System.Diagnostics.EventLogEntryType.Information);
                         // The single-drop result is returned as is, including its non-empty
                         // success text.
-                        return (this.ExecuteToolOnItem(softwareName, concatenatedQueueNameToUpgrade));
+                        return this.ExecuteToolOnItem(softwareName, concatenatedQueueNameToUpgrade);
                     }
                 }
 
@@ -1936,9 +1936,9 @@ namespace WelmeRen
                                     string firstCompModel = null;
                                     using (NetworkDevice nd = new NetworkDevice())
                                     {
-                                        firstCompType = nd.GetUidTypeByQueueName((string)(upgradeeConcatenatedQueueNames[0]));
-                                        firstCompFamily = nd.GetUidFamilyByQueueName((string)(upgradeeConcatenatedQueueNames[0]));
-                                        firstCompModel = nd.GetUidModelByQueueName((string)(upgradeeConcatenatedQueueNames[0]));
+                                        firstCompType = nd.GetUidTypeByQueueName((string)upgradeeConcatenatedQueueNames[0]);
+                                        firstCompFamily = nd.GetUidFamilyByQueueName((string)upgradeeConcatenatedQueueNames[0]);
+                                        firstCompModel = nd.GetUidModelByQueueName((string)upgradeeConcatenatedQueueNames[0]);
                                     }
                                     // The message name is looked up for the first device only and
                                     // then used for the whole group of this upgrader.
@@ -2138,7 +2138,7 @@ namespace WelmeRen
                                      "AND (UidType = @type OR UidType = '*') " +
                                      "AND (UidFamily = @family OR UidFamily = '*') " +
                                      "AND (UidModel = @model OR UidModel = '*')";
-                        int iResult = (int)(SqlHelper.ExecuteScalar(conn, CommandType.Text, sql, param));
+                        int iResult = (int)SqlHelper.ExecuteScalar(conn, CommandType.Text, sql, param);
                         if (iResult > 0 && !retVal.Contains(targetQueueName))
                         {
                             retVal.Add(targetQueueName);
