@@ -222,45 +222,45 @@ namespace WelmeRen
 
                         // Each optional column is copied only when it is not NULL, so a NULL keeps
                         // the default set above.
-                        SqlString junk = rdr.GetSqlString(3);
-                        if (!junk.IsNull)
+                        SqlString nextValue = rdr.GetSqlString(3);
+                        if (!nextValue.IsNull)
                         {
-                            iconOn = junk.Value;
+                            iconOn = nextValue.Value;
                         }
 
-                        junk = rdr.GetSqlString(4);
-                        if (!junk.IsNull)
+                        nextValue = rdr.GetSqlString(4);
+                        if (!nextValue.IsNull)
                         {
-                            iconBlink = junk.Value;
+                            iconBlink = nextValue.Value;
                         }
 
-                        junk = rdr.GetSqlString(5);
-                        if (!junk.IsNull)
+                        nextValue = rdr.GetSqlString(5);
+                        if (!nextValue.IsNull)
                         {
-                            iconOff = junk.Value;
+                            iconOff = nextValue.Value;
                         }
 
-                        junk = rdr.GetSqlString(6);
-                        if (!junk.IsNull)
+                        nextValue = rdr.GetSqlString(6);
+                        if (!nextValue.IsNull)
                         {
-                            iconDisc = junk.Value;
+                            iconDisc = nextValue.Value;
                         }
 
-                        junk = rdr.GetSqlString(7);
-                        if (!junk.IsNull)
+                        nextValue = rdr.GetSqlString(7);
+                        if (!nextValue.IsNull)
                         {
-                            modelDisplayString = junk.Value;
+                            modelDisplayString = nextValue.Value;
                         }
 
-                        junk = rdr.GetSqlString(8);
-                        if (!junk.IsNull)
+                        nextValue = rdr.GetSqlString(8);
+                        if (!nextValue.IsNull)
                         {
-                            categoryDisplayString = junk.Value;
+                            categoryDisplayString = nextValue.Value;
                         }
-                        junk = rdr.GetSqlString(9);
-                        if (!junk.IsNull)
+                        nextValue = rdr.GetSqlString(9);
+                        if (!nextValue.IsNull)
                         {
-                            iconBusy = junk.Value;
+                            iconBusy = nextValue.Value;
                         }
 
                     }
@@ -937,11 +937,11 @@ namespace WelmeRen
             UnicodeEncoding encoding = new UnicodeEncoding ();
 
             string keyValue = type + family + model;
-            byte[] buffer1 = encoding.GetBytes ( keyValue );
-            byte[] buffer2 = oSHA1.ComputeHash ( buffer1 );
+            byte[] keyBytes = encoding.GetBytes ( keyValue );
+            byte[] hashBytes = oSHA1.ComputeHash ( keyBytes );
             StringBuilder builder = new StringBuilder ();
 
-            foreach (byte b in buffer2)
+            foreach (byte b in hashBytes)
             {
                 // "X2" pads each byte to two digits, for example 0x0A becomes "0A", so every key
                 // is 40 characters long.
