@@ -400,11 +400,10 @@ namespace WelmeRen
                                     string minimumRole;
                                     string category;
                                     XmlNode supportedComponentsListNode;
-                                    string fName = filename;
-                                    if (File.Exists(fName))
+                                    if (File.Exists(filename))
                                     {
                                         Parser dstoolParser = new Parser();
-                                        dstoolParser.LoadFile(fName);
+                                        dstoolParser.LoadFile(filename);
                                         toolName = dstoolParser.findString("//ToolName");
                                         description = dstoolParser.findString("//Description");
                                         version = dstoolParser.findString("//Version");
@@ -417,7 +416,7 @@ namespace WelmeRen
                                         if (toolName == null || description == null || version == null)
                                         {
                                             Notify.writeEntryToLog("XML file does not meet the specifications for "
-                                                + "a device type specific tool XML file: " + fName, EventLogEntryType.Warning);
+                                                + "a device type specific tool XML file: " + filename, EventLogEntryType.Warning);
                                             continue;
                                         }
                                         if (minimumRole == null || minimumRole == String.Empty)
@@ -433,7 +432,7 @@ namespace WelmeRen
                                         // update the xml file definition on DB
                                         XmlDocument doc = new XmlDocument();
                                         doc.XmlResolver = null;
-                                        doc.Load(fName);
+                                        doc.Load(filename);
                                         UpdateDefinitionXml(toolName, doc.OuterXml);
                                         UpdateCategory(toolName, category);
                                         // now do supported components
@@ -449,15 +448,14 @@ namespace WelmeRen
                                             string model = componentNode.Attributes["Model"]?.Value;
                                             string toolPath = null;
                                             string arguments = null;
-                                            XmlDocument componentXMLString = new XmlDocument();
-                                            string stringNode = componentNode.OuterXml;
-                                            componentXMLString.LoadXml(stringNode);
-                                            XmlNode pathNode = componentXMLString.SelectSingleNode("//ToolPath");
+                                            XmlDocument componentDoc = new XmlDocument();
+                                            componentDoc.LoadXml(componentNode.OuterXml);
+                                            XmlNode pathNode = componentDoc.SelectSingleNode("//ToolPath");
                                             if (pathNode != null)
                                             {
                                                 toolPath = pathNode.InnerText;
                                             }
-                                            XmlNode argNode = componentXMLString.SelectSingleNode("//CmdLineParameters");
+                                            XmlNode argNode = componentDoc.SelectSingleNode("//CmdLineParameters");
                                             if (argNode != null)
                                             {
                                                 arguments = argNode.InnerText;
@@ -471,7 +469,7 @@ namespace WelmeRen
                                             else
                                             {
                                                 Notify.writeEntryToLog("Unsuccessful supported component entry read in tool "
-                                                    + "XML file: " + fName, EventLogEntryType.Information);
+                                                    + "XML file: " + filename, EventLogEntryType.Information);
                                             }
                                         }
                                     }
@@ -623,7 +621,7 @@ namespace WelmeRen
 			// get all the tools
 			string [] toolList = getAllDefinedTools();
 			// create an empty list of strings
-			List<string> listOfT = new List<string>();
+			List<string> toolsForFolder = new List<string>();
 			// iterate on the tool list
 			foreach (string tool in toolList)
 			{
@@ -642,11 +640,11 @@ namespace WelmeRen
                     if (!doesToolHaveCategory(tool))
 					{
 						// add it to  list 
-						listOfT.Add(tool);
+						toolsForFolder.Add(tool);
 					}
 				}
 			}
-			listOfTools = listOfT.ToArray();
+			listOfTools = toolsForFolder.ToArray();
 			return listOfTools;
 		}
 
@@ -1006,7 +1004,6 @@ namespace WelmeRen
             bool isNotSoftwareDataFile = false;
             try
             {
-                isNotSoftwareDataFile = false;
                 Notify.writeEntryToLog("Received request for the command line arguments to launch tool " +
                     toolName + " for component " + targetName, EventLogEntryType.Information);
                 string supportedName = null;
@@ -1408,7 +1405,7 @@ namespace WelmeRen
             // get all the tools
             string[] toolList = getAllDefinedTools();
             // create an empty list of strings
-            List<string> listOfT = new List<string>();
+            List<string> toolsForFolder = new List<string>();
             // iterate on the tool list
             foreach (string tool in toolList)
             {
@@ -1423,16 +1420,16 @@ namespace WelmeRen
                 // if FolderSupport section exists
                 if (folderSupportNode != null)
                 {
-                    string cate = getCategory(tool);
+                    string toolCategory = getCategory(tool);
                     // if the category is equals to the tool category, add it to list
-                    if (category == cate)
+                    if (category == toolCategory)
                     {
                         // add it to  list 
-                        listOfT.Add(tool);
+                        toolsForFolder.Add(tool);
                     }
                 }
             }
-            listOfTools = listOfT.ToArray();
+            listOfTools = toolsForFolder.ToArray();
             return listOfTools;
         }
 
@@ -1508,8 +1505,8 @@ namespace WelmeRen
 							string toolName = rdr.GetString(0);                           
                             if (!(list.Contains(toolName)))
                             {
-                                string cate = getCategory(toolName);
-                                if (category == cate)
+                                string toolCategory = getCategory(toolName);
+                                if (category == toolCategory)
                                 {
                                     // check the minimum role
                                     string minimumRole = getMinimumRole(toolName);
@@ -1641,8 +1638,8 @@ namespace WelmeRen
                                 string toolName = rdr.GetString(0);
                                 if (!(list.Contains(toolName)))
                                 {
-                                    string cate = getCategory(toolName);
-                                    if (category == cate)
+                                    string toolCategory = getCategory(toolName);
+                                    if (category == toolCategory)
                                     { 
                                         string minimumRole = getMinimumRole(toolName);
                                         if (minimumRole.ToLower().StartsWith("user"))
@@ -1764,8 +1761,8 @@ namespace WelmeRen
                                 string toolName = rdr.GetString(0);
                                 if (!(list.Contains(toolName)))
                                 {
-                                    string cate = getCategory(toolName);
-                                    if (category == cate)
+                                    string toolCategory = getCategory(toolName);
+                                    if (category == toolCategory)
                                     {
                                         string minimumRole = getMinimumRole(toolName);
                                         if (minimumRole.ToLower().StartsWith("user"))
