@@ -48,7 +48,7 @@ namespace WelmeRen
 
 		#endregion Component overrides
 
-		#region Lan node methods
+		#region Diagnostic methods
 
 		[AutoComplete()]
 		public string GetDiagnosticPath(string concatenatedQueueName)
@@ -262,8 +262,7 @@ namespace WelmeRen
 													//Reason definition.  We just need the reason,
 													//filepath, and TFM.
 													XmlDocument innerDoc = new XmlDocument();
-													String xml = node.OuterXml;
-													innerDoc.LoadXml(xml);
+													innerDoc.LoadXml(node.OuterXml);
 													XmlNode tmpNode;
 													tmpNode = innerDoc.SelectSingleNode("//Reason");
 													if (tmpNode != null)
@@ -314,7 +313,7 @@ namespace WelmeRen
 			}
 		}
 
-		#endregion Lan node methods
+		#endregion Diagnostic methods
 
 		#region Private constants
 

@@ -789,26 +789,25 @@ namespace WelmeRen
 								string messageName = null;
 								string contentDirectory = null;
 
-								XmlDocument uxDoc = new XmlDocument();
+								XmlDocument componentDoc = new XmlDocument();
 								// Each component is copied into its own document so that the "//"
 								// searches below see only this component's children, not those of
 								// its siblings.
-								string uxDocXml = upgradeableComponent.OuterXml;
-								uxDoc.LoadXml(uxDocXml);
+								componentDoc.LoadXml(upgradeableComponent.OuterXml);
 
-								XmlNode dropToolNode = uxDoc.SelectSingleNode("//DropToolIQId");
+								XmlNode dropToolNode = componentDoc.SelectSingleNode("//DropToolIQId");
 								if(dropToolNode != null)
 								{
 									dropTool = dropToolNode.InnerText;
 								}
 
-								XmlNode messageNameNode = uxDoc.SelectSingleNode("//MessageName");
+								XmlNode messageNameNode = componentDoc.SelectSingleNode("//MessageName");
 								if(messageNameNode != null)
 								{
 									messageName = messageNameNode.InnerText;
 								}
 
-								XmlNode contentDirNode = uxDoc.SelectSingleNode("//ContentDirectory");
+								XmlNode contentDirNode = componentDoc.SelectSingleNode("//ContentDirectory");
 								if(contentDirNode != null)
 								{
 									contentDirectory = contentDirNode.InnerText;
