@@ -295,12 +295,12 @@ namespace WelmeRen
 
                 // Some devices change type. Need to wait to insert.
                 if ( (theType == 0) && !bStateChanged &&
-                    (state == 5) && !bDetect)
+                    (state == (int)DeviceState.DISCONNECTED) && !bDetect)
                 {
                     theLan.RemoveDevice(DiscoveryLan, strAddress);
                 }
                 else if ( (theType != 0) && !bStateChanged &&
-                    (state == 1) && !bDetect)
+                    (state == (int)State.Connected) && !bDetect)
                 {
                     theLan.RemoveDevice(DiscoveryLan, strAddress);
                 }

@@ -237,7 +237,7 @@ namespace WelmeRen
             finally
             {
                 if(null!=cn)
-                    ((IDisposable) cn).Dispose();
+                    cn.Dispose();
             }
         }
 
@@ -252,10 +252,10 @@ namespace WelmeRen
 
             // The blue-light value, lan state and device names are all read before the delete,
             // since the name lookups go by queue name and the row is gone afterwards.
-            int blueLightCol;
+            int blueLightStatus;
             using(LanEnumeration enumer=new LanEnumeration())
             {
-                blueLightCol=enumer.BlueLightStatus;
+                blueLightStatus=enumer.BlueLightStatus;
             }
 
             string coreName=null;
@@ -264,11 +264,11 @@ namespace WelmeRen
 
             int lanState=GetLanState(lanID);
 
-            using(NetworkDevice enumer=new NetworkDevice())
+            using(NetworkDevice nd=new NetworkDevice())
             {
-                clientName=enumer.GetClientNameFromQueueName(queueName);
-                coreName=enumer.GetCoreNameFromQueueName(queueName);
-                friendlyName=enumer.GetNameByQueueName(queueName);
+                clientName=nd.GetClientNameFromQueueName(queueName);
+                coreName=nd.GetCoreNameFromQueueName(queueName);
+                friendlyName=nd.GetNameByQueueName(queueName);
             }
 
             using(SqlConnection cn = new SqlConnection(m_sConnectString))
@@ -284,7 +284,7 @@ namespace WelmeRen
                 {
                     notify.OnDeviceRemove(queueName,lanID);
 
-                    notify.OnBlueLightChange(blueLightCol);
+                    notify.OnBlueLightChange(blueLightStatus);
 
                     notify.OnDragItemsUpdatedForFolder(lanID,dragItems.GetDragItemsForFolder(lanID));
 
@@ -333,9 +333,9 @@ namespace WelmeRen
             int[] subLans;
                 // Sub-folders are fetched before the construction check, so that lookup runs even
                 // on an unconstructed object.
-                using(LanEnumeration enum1=new LanEnumeration())
+                using(LanEnumeration lanEnum=new LanEnumeration())
                 {
-                subLans  = enum1.GetSubLans(lanID);
+                subLans  = lanEnum.GetSubLans(lanID);
                 }
             if (!m_bConstructed) 
             {
@@ -350,13 +350,13 @@ namespace WelmeRen
 
                 // MIN over an empty set gives a single NULL row, which arrives as DBNull rather
                 // than null, so that case lands in the InvalidCastException branch below and
-                // yields 3. Rows with negative State or DeviceType are ignored.
+                // yields On. Rows with negative State or DeviceType are ignored.
                 object result=SqlHelper.ExecuteScalar(cn, CommandType.Text, "SELECT MIN(state) FROM NetworkDevices WHERE LanID = @lanid and State IS NOT NULL AND State >= 0 AND DeviceType >= 0", parms);
 
-                // 3 stands for a folder with no counted devices; any lower device or sub-folder
+                // On stands for a folder with no counted devices; any lower device or sub-folder
                 // state replaces it.
                 if(result==null)
-                    stateValue= (int)3;
+                    stateValue= (int)State.On;
                 else 
                     try
                     {
@@ -364,7 +364,7 @@ namespace WelmeRen
                     }
                     catch(InvalidCastException)
                     {
-                        stateValue=(int)3;
+                        stateValue=(int)State.On;
                     }
 
             }
@@ -478,7 +478,7 @@ namespace WelmeRen
             finally
             {
                 if(null!=cn)
-                    ((IDisposable) cn).Dispose();
+                    cn.Dispose();
             }
         }
 

@@ -76,7 +76,7 @@ namespace WelmeRen
 				}
 				else
 				{
-					iStatus = 3;
+					iStatus = (int)State.On;
 				}
 				return iStatus;
 			}
