@@ -2488,12 +2488,12 @@ namespace WelmeRen
                 {
                     using (LanEnumeration lanEnum = new LanEnumeration())
                     {
-                        int lanId = lanEnum.GetLanByName(siteName, 1); // If we wind up with a root vs. root conflict, default to the root
+                        int siteLanId = lanEnum.GetLanByName(siteName, 1); // If we wind up with a root vs. root conflict, default to the root
                         // An ID of 1 or less is treated as not found, or as matching the root. A
                         // new site folder is then created under the root.
-                        if (lanId > 1)
+                        if (siteLanId > 1)
                         {
-                            lanid = lanId;
+                            lanid = siteLanId;
                         }
                         else
                         {
@@ -2713,9 +2713,9 @@ namespace WelmeRen
                         SetIpAddressByQueueName(queueName, ipAddress);
                         SetFirmwareVersionByQueueName(queueName, firmwareVersion);
                     }
-                    catch (Exception e8)
+                    catch (Exception e)
                     {
-                        Notify.writeEntryToLog("Error updating NetworkDevices columns for an existing SmartSystem component: " + e8 + " " + e8.Message, EventLogEntryType.Error);
+                        Notify.writeEntryToLog("Error updating NetworkDevices columns for an existing SmartSystem component: " + e + " " + e.Message, EventLogEntryType.Error);
                     }
                     // If the site name is not the same as the name of the LAN the device is in, then we need to move it to
                     // a new site, or to a pre-existing site.
@@ -2734,10 +2734,10 @@ namespace WelmeRen
                             int lanid;
                             using (LanEnumeration lanEnum = new LanEnumeration())
                             {
-                                int lanId = lanEnum.GetLanByName(siteName, 1); // If we wind up with a root vs. root conflict, default to the root
-                                if (lanId > 1)
+                                int siteLanId = lanEnum.GetLanByName(siteName, 1); // If we wind up with a root vs. root conflict, default to the root
+                                if (siteLanId > 1)
                                 {
-                                    lanid = lanId;
+                                    lanid = siteLanId;
                                 }
                                 else
                                 {
@@ -2938,7 +2938,7 @@ namespace WelmeRen
 					<xsl:attribute name=""Name"">
 						<xsl:text>Reason</xsl:text>
 					</xsl:attribute>
-					<xsl:text>" + @reason + @"</xsl:text>
+					<xsl:text>" + reason + @"</xsl:text>
 				</xsl:element>
 			</xsl:template>
 			</xsl:stylesheet>";
