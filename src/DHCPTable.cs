@@ -24,7 +24,7 @@ namespace WelmeRen
 		private const string COL_STATE = "2";
 		private const string COL_CLIENTID = "3";
 
-		private DhcpEntries[] m_sDHCP;
+		private DhcpEntries[] m_DhcpEntries;
 
 		private int m_AvailableCount;
 
@@ -48,9 +48,9 @@ namespace WelmeRen
 				leases.Add(lease);
 				address = snmp.GetNext(ref oid);
 			}
-			m_sDHCP = leases.ToArray();
-			m_AvailableCount = m_sDHCP.Length;
-			return m_sDHCP;
+			m_DhcpEntries = leases.ToArray();
+			m_AvailableCount = m_DhcpEntries.Length;
+			return m_DhcpEntries;
 		}
 
 		public int AvailableIPAddressCount
@@ -68,7 +68,7 @@ namespace WelmeRen
 
 			count = m_AvailableCount;
 
-			return m_sDHCP;
+			return m_DhcpEntries;
 		}
 	}
 }
