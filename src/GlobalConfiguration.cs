@@ -84,7 +84,7 @@ namespace WelmeRen
 				{
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@pollint", value);
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "UPDATE GlobalSettings " +
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "UPDATE GlobalSettings " +
 																				"SET RefreshInterval = @pollint", sqlParams);
 					ContextUtil.SetComplete();
 				}
@@ -122,7 +122,7 @@ namespace WelmeRen
 				{
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@community", value);
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "UPDATE GlobalSettings " +
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "UPDATE GlobalSettings " +
 																			"SET DefaultReadCommunity = @community", sqlParams);
 				}
 			}
@@ -151,7 +151,7 @@ namespace WelmeRen
 				{
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@community", value);
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "UPDATE GlobalSettings " +
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, "UPDATE GlobalSettings " +
 																			"SET DefaultWriteCommunity = @community", sqlParams);
 				}
 			}
@@ -225,7 +225,7 @@ namespace WelmeRen
 					String sSql = "SELECT EmailNotificationEnabled FROM GlobalSettings";
 					iVal = (int)SqlHelper.ExecuteScalar(cnn, CommandType.Text, sSql);
 				}
-				return ( iVal != 0) ? true : false;
+				return iVal != 0;
 			}
 			[AutoComplete(true)]
 			set 
@@ -239,7 +239,7 @@ namespace WelmeRen
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@state", iVal);
 					String sSql = "UPDATE GlobalSettings SET EmailNotificationEnabled = @state";
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
 				}
 				using( Notify nManager = new Notify() )
 				{
@@ -275,7 +275,7 @@ namespace WelmeRen
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@returnaddr", value);
 					String sSql = "UPDATE GlobalSettings SET SMTPReturnAddress = @returnaddr";
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
 				}
 				using( Notify nManager = new Notify() )
 				{
@@ -312,7 +312,7 @@ namespace WelmeRen
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@server", value);
 					String sSql = "UPDATE GlobalSettings SET SMTPServer = @server";
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
 				}
 				using( Notify nManager = new Notify() )
 				{
@@ -349,7 +349,7 @@ namespace WelmeRen
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@bDiscover", value);
 					String sSql = "UPDATE GlobalSettings SET Discover = @bDiscover";
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
 				}
 				using( Notify nManager = new Notify() )
 				{
@@ -389,7 +389,7 @@ namespace WelmeRen
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@bDelete", value);
 					String sSql = "UPDATE GlobalSettings SET DeleteAllReplies = @bDelete";
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
 				}
 				using( Notify nManager = new Notify() )
 				{
@@ -426,7 +426,7 @@ namespace WelmeRen
 					SqlParameter[] sqlParams = new SqlParameter[1];
 					sqlParams[0] = new SqlParameter("@program", value);
 					String sSql = "UPDATE GlobalSettings SET PostDiscoverProgram = @program";
-					int i = SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
+					SqlHelper.ExecuteNonQuery(cnn, CommandType.Text, sSql, sqlParams);
 				}
 			}
 		}
