@@ -60,9 +60,9 @@ namespace WelmeRen
 					ds.WriteXml(sw, XmlWriteMode.WriteSchema);
 					ds.Dispose();
 					ds = null;
-					string nRet = sw.GetStringBuilder().ToString();
+					string sRet = sw.GetStringBuilder().ToString();
 					sw.Close();
-					return nRet;
+					return sRet;
 				}
 			}
 		}

@@ -148,14 +148,14 @@ namespace WelmeRen
 			sFileName += ".xml" ;
 
 			// Determine the file path from the server root path in the registry
-			RegistryKey hkcuser = Registry.LocalMachine;
+			RegistryKey hklm = Registry.LocalMachine;
 			// OpenSubKey returns null when the key is missing. The GetValue call below then throws
 			// before any file or row is touched.
-			RegistryKey regkey = hkcuser.OpenSubKey(m_sRegistryKey);
+			RegistryKey regkey = hklm.OpenSubKey(m_sRegistryKey);
 			sFileName = regkey.GetValue(m_sRegistryValue) + @"\logs\" + sFileName ;
 
 			// Verify path
-			if (!Directory.Exists((String)(regkey.GetValue(m_sRegistryValue) + @"\logs")))
+			if (!Directory.Exists(regkey.GetValue(m_sRegistryValue) + @"\logs"))
 				Directory.CreateDirectory(regkey.GetValue(m_sRegistryValue) + @"\logs") ;
 			regkey.Close();
 

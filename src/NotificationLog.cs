@@ -72,10 +72,10 @@ namespace WelmeRen
 				ds.Tables[0].TableName = "TableEmailLog";
 				ds.WriteXml(sw, XmlWriteMode.WriteSchema);
 				ds.Dispose();
-				string nRet = sw.ToString();
+				string sRet = sw.ToString();
 				sw.Close();
 				ContextUtil.SetComplete();
-				return nRet;
+				return sRet;
 			}
 		}
 
@@ -205,7 +205,7 @@ namespace WelmeRen
 				{
 					SqlParameter[] parms = new SqlParameter[1];
 					// Converting value to int since the enum type cannot be used as a parameter value
-					parms[0] = new SqlParameter ("@mode", (int)(value));
+					parms[0] = new SqlParameter ("@mode", (int)value);
                     // No WHERE clause: every GlobalSettings row is updated, as in the other
                     // setters here.
                     SqlHelper.ExecuteNonQuery(conn, CommandType.Text,"UPDATE GlobalSettings SET NotificationArchiveMode = @mode",parms);
@@ -224,15 +224,15 @@ namespace WelmeRen
 				if(!m_bConstructed)
 					throw new InvalidOperationException("Object not constructed");
 
-				DateTime nRet;
+				DateTime dtRet;
 				using(SqlConnection conn = new SqlConnection( m_sConnectString ))
 				{
 					// Throws InvalidCastException when the column is NULL, unlike LastArchiveDate,
 					// which substitutes a default.
-					nRet = (DateTime)SqlHelper.ExecuteScalar(conn, CommandType.Text,
+					dtRet = (DateTime)SqlHelper.ExecuteScalar(conn, CommandType.Text,
 						"SELECT NotificationArchiveTime FROM GlobalSettings");
 				}
-				return nRet;
+				return dtRet;
 			}
 			[AutoComplete]
 			set

@@ -260,14 +260,14 @@ namespace WelmeRen
 		{
 			string[] strArrayEmailAddresses = null;
 			ArrayList arrEmailAddress = new ArrayList();
-			EmailNotificationData m_EmailData = new EmailNotificationData();
+			EmailNotificationData emailData = new EmailNotificationData();
 			XmlDocument xDoc = new XmlDocument();
 
 			try
 			{
 				// Any load or lookup error, including a record missing either child node, is
 				// swallowed and yields null instead of a partial list.
-				xDoc.LoadXml(m_EmailData.NotificationData);
+				xDoc.LoadXml(emailData.NotificationData);
 				XmlNodeList EmailNodeList = xDoc.SelectNodes("//DataSetEmailAddr/TableEmailAddr");
 				foreach (XmlNode n in EmailNodeList)
 				{
@@ -286,7 +286,7 @@ namespace WelmeRen
 			{
 				arrEmailAddress = null;
 				xDoc = null;
-				m_EmailData.Dispose();
+				emailData.Dispose();
 			}
 
 			return strArrayEmailAddresses;
