@@ -40,12 +40,12 @@ namespace WelmeRen
 			CServerEventsClass cEvents = null;
 			try
 			{
-				// The indicator state is read from the current configuration, not taken from the
-				// argument. LanEnumeration is disposed before the event is raised, so no configuration
+				// The indicator state is read from the current device states, not taken from the
+				// argument. LanEnumeration is disposed before the event is raised, so no database
 				// handle stays open while the sink runs.
-				using (LanEnumeration configInfo = new LanEnumeration())
+				using (LanEnumeration lanEnum = new LanEnumeration())
 				{
-					state = configInfo.BlueLightStatus;
+					state = lanEnum.BlueLightStatus;
 				}
 
 				// Every notification creates its own sink instance and releases it in the finally
